@@ -29,7 +29,7 @@ internal static class FeatureVoiceChat
     /// </summary>
     private const int InBufferCount = 6;
     private const int OutBufferCount = 10;
-    private const int WAVE_MAPPER = -1;
+    internal const int WAVE_MAPPER = -1;
     /// <summary>
     /// This flag makes winmm signal the event handle passed as dwCallback when a buffer completes.
     /// Both loops wait on that AutoResetEvent.
@@ -39,7 +39,7 @@ internal static class FeatureVoiceChat
     /// The driver sets this flag in WAVEHDR.dwFlags once it has filled or played a buffer. The
     /// loops clear or check it before reusing the header.
     /// </summary>
-    private const uint WHDR_DONE = 0x0000_0001;
+    internal const uint WHDR_DONE = 0x0000_0001;
 
     private static MultiplayerClient _client = null!;
     private static bool _enabled;
@@ -764,13 +764,13 @@ internal static class FeatureVoiceChat
     /// Pack = 1 matches the packed layout winmm expects for WAVEFORMATEX, which is 18 bytes.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
-    private struct WAVEFORMATEX
+    internal struct WAVEFORMATEX
     {
         public ushort wFormatTag; public ushort nChannels; public uint nSamplesPerSec;
         public uint nAvgBytesPerSec; public ushort nBlockAlign; public ushort wBitsPerSample; public ushort cbSize;
     }
 
-    private struct WAVEHDR
+    internal struct WAVEHDR
     {
         public nint lpData; public uint dwBufferLength; public uint dwBytesRecorded;
         public nint dwUser; public uint dwFlags; public uint dwLoops; public nint lpNext; public nint reserved;
@@ -808,11 +808,11 @@ internal static class FeatureVoiceChat
 
     [DllImport("winmm.dll")] private static extern uint waveOutGetNumDevs();
     [DllImport("winmm.dll", CharSet = CharSet.Unicode)] private static extern int waveOutGetDevCapsW(nuint id, out WAVEOUTCAPSW caps, uint size);
-    [DllImport("winmm.dll")] private static extern int waveOutOpen(out nint hWaveOut, int uDeviceID, ref WAVEFORMATEX lpFormat, nint dwCallback, nint dwInstance, int dwFlags);
+    [DllImport("winmm.dll")] internal static extern int waveOutOpen(out nint hWaveOut, int uDeviceID, ref WAVEFORMATEX lpFormat, nint dwCallback, nint dwInstance, int dwFlags);
     [DllImport("winmm.dll")] private static extern int waveOutSetVolume(nint hWaveOut, uint dwVolume);
-    [DllImport("winmm.dll")] private static extern int waveOutPrepareHeader(nint hWaveOut, nint lpWaveOutHdr, int uSize);
-    [DllImport("winmm.dll")] private static extern int waveOutUnprepareHeader(nint hWaveOut, nint lpWaveOutHdr, int uSize);
-    [DllImport("winmm.dll")] private static extern int waveOutWrite(nint hWaveOut, nint lpWaveOutHdr, int uSize);
-    [DllImport("winmm.dll")] private static extern int waveOutReset(nint hWaveOut);
-    [DllImport("winmm.dll")] private static extern int waveOutClose(nint hWaveOut);
+    [DllImport("winmm.dll")] internal static extern int waveOutPrepareHeader(nint hWaveOut, nint lpWaveOutHdr, int uSize);
+    [DllImport("winmm.dll")] internal static extern int waveOutUnprepareHeader(nint hWaveOut, nint lpWaveOutHdr, int uSize);
+    [DllImport("winmm.dll")] internal static extern int waveOutWrite(nint hWaveOut, nint lpWaveOutHdr, int uSize);
+    [DllImport("winmm.dll")] internal static extern int waveOutReset(nint hWaveOut);
+    [DllImport("winmm.dll")] internal static extern int waveOutClose(nint hWaveOut);
 }

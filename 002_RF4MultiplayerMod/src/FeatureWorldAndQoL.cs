@@ -1208,8 +1208,8 @@ namespace RF4MultiplayerMod
                     return;
                 }
 
-                var profile = UnityBridge.GetBoatDeckProfile(_lastRideBoatKey);
-                UpdatePassengerDeckWalk(camTr, _lastRideYaw, in profile, dt, out float wMove, out float wFwd, out float wRight);
+                var rideProfile = UnityBridge.GetBoatDeckProfile(_lastRideBoatKey);
+                UpdatePassengerDeckWalk(camTr, _lastRideYaw, in rideProfile, dt, out float wMove, out float wFwd, out float wRight);
                 // Bob is ±0.015 m at 2.2 rad/s, a period of about 2.86 s.
                 float bob = MathF.Sin(now * 2.2f) * 0.015f;
 
@@ -1232,23 +1232,23 @@ namespace RF4MultiplayerMod
                     UnityBridge.SetRotation(_ghostBoatTr, rot);
                 }
 
-                float deckY = bobPos.y + profile.DeckY;
+                float rideDeckY = bobPos.y + rideProfile.DeckY;
                 Vector3 off = rot.Rotate(_passengerLocalOffset);
-                Vector3 worldFeet = new Vector3(bobPos.x + off.x, deckY, bobPos.z + off.z);
+                Vector3 worldFeet = new Vector3(bobPos.x + off.x, rideDeckY, bobPos.z + off.z);
 
                 if (UnityBridge.IsAlive(_passengerDeckTr))
                 {
                     // The deck cube is a unit primitive scaled to 0.3 in height. With its centre
                     // 0.18 below the deck height, its top face sits 0.03 below the feet. Example:
                     // deckY 5.00 puts the centre at 4.82 and the top at 4.97.
-                    UnityBridge.SetPosition(_passengerDeckTr, new Vector3(worldFeet.x, deckY - 0.18f, worldFeet.z));
+                    UnityBridge.SetPosition(_passengerDeckTr, new Vector3(worldFeet.x, rideDeckY - 0.18f, worldFeet.z));
                     UnityBridge.SetRotation(_passengerDeckTr, rot);
                 }
 
                 // Seated passengers lower the root by 0.34 m while the packet reports feet at
                 // SeatY.
                 float drop = _passengerSeated ? -0.34f : 0f;
-                float finalFeetY = _passengerSeated ? bobPos.y + profile.SeatY : deckY;
+                float finalFeetY = _passengerSeated ? bobPos.y + rideProfile.SeatY : rideDeckY;
 
                 PlacePassengerLocked(localFisherTr, camTr, worldFeet, drop);
                 UpdatePassengerPierBoatSuppression(true, worldFeet, now);

@@ -726,7 +726,7 @@ namespace RF4MultiplayerMod
             if (MathF.Abs(pushX) < 0.0001f && MathF.Abs(pushZ) < 0.0001f) return;
 
             var push3 = new Vector3(pushX, 0f, pushZ);
-            UnityBridge.ApplyBoatCollisionPush(_activeLocalBoatTr, push3, lastNormal, targetRadius: 0.22f);
+            UnityBridge.ApplyBoatCollisionPush(_activeLocalBoatTr, push3, lastNormal, bounceRestitution: 0.22f);
 
             // A fisher parented to the boat already moves with it. Only a detached fisher is
             // shifted by the same amount, so it does not fall behind the hull.
@@ -934,7 +934,7 @@ namespace RF4MultiplayerMod
             bool ins = (GetAsyncKeyState(VK_INSERT) & 0x8000) != 0;
             if (ins && !_insWasDown && gameplayInputsValid && _config.EnableBaitBoat)
             {
-                FeatureBaitBoatAndSonar.LoadFromBackpack(_extraApi, rod: false);
+                FeatureBaitBoatAndSonar.LoadFromBackpack(_extraApi, fillUpToCap: false);
             }
             _insWasDown = ins;
 
@@ -997,7 +997,7 @@ namespace RF4MultiplayerMod
                 string scNow = _currentScene;
                 _ = Task.Run(async () =>
                 {
-                    (bool ok, string msg) = await _extraApi.AddMarkAsync(scNow, posNow.x, posNow.z, $"Точка {posNow.x:F0}:{posNow.z:F0}", visible: true, "");
+                    (bool ok, string msg) = await _extraApi.AddMarkAsync(scNow, posNow.x, posNow.z, $"Точка {posNow.x:F0}:{posNow.z:F0}", shared: true, "");
                     FeatureOverlayUI.ShowToast(msg, seconds: 4);
                 });
             }

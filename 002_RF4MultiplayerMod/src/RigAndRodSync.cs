@@ -459,6 +459,126 @@ internal static partial class RigAndRodSync
         return false;
     }
 
+    /// <summary>
+    /// Samples one rod hierarchy. The tip is the active node farthest from the anchor (under
+    /// 12 m), and the blank is the parent chain from that tip up to the root. Its points are sent
+    /// relative to the anchor, turned into the socket's frame when a socket is given, so the
+    /// receiver can hang them on its own hand. flag marks a boat-holder rod, which is not logged
+    /// as the rod in hand.
+    /// </summary>
+    private static bool SampleRodFromRoot(
+        nint rodRoot,
+        string rootName,
+        Vector3 anchor,
+        nint socketTr,
+        bool flag,
+        out Vector3 tip,
+        out float  bend,
+        out string ptsB64,
+        out int    style,
+        out int    color,
+        out bool   hasReel,
+        out string rodPrefab,
+        out string reelPrefab)
+    {
+        tip = Vector3.Zero;
+        bend = 0f;
+        ptsB64 = "";
+        style = 0;
+        // No colour is read from the rod. Receivers take the blank colour from the rod key.
+        color = 0;
+        hasReel = false;
+        rodPrefab = "";
+        reelPrefab = "";
+
+        if (!UnityBridge.IsAlive(rodRoot))
+        {
+            return false;
+        }
+
+        var entries = new List<(nint tr, Vector3 pos, float dist, string name)>(64);
+        var detectedReel = false;
+        var detectedReelPrefab = "";
+        var detectedRodPrefab = "";
+        CollectActiveNodes(rodRoot, anchor, entries, ref detectedReel, ref detectedReelPrefab, ref detectedRodPrefab);
+        if (entries.Count < 2)
+        {
+            return false;
+        }
+
+        // Same tip rule as ExtractRodBoneSpine, measured from the anchor, so the butt behind the
+        // hand is never taken as the tip.
+        var distalIdx = 0;
+        var maxDist = -1f;
+        for (var i = 0; i < entries.Count; i++)
+        {
+            if (entries[i].dist > maxDist && entries[i].dist < 12f)
+            {
+                maxDist = entries[i].dist;
+                distalIdx = i;
+            }
+        }
+        if (maxDist < 0.35f)
+        {
+            return false;
+        }
+
+        // The chain runs tip to root and is reversed to start at the butt. Nodes within 1 mm of
+        // the previous one (grouping nodes stacked on the same spot) are dropped so that they do
+        // not take up sample points.
+        var chain = new List<Vector3>(48);
+        var cur = entries[distalIdx].tr;
+        for (var hop = 0; hop < 64 && UnityBridge.IsAlive(cur); hop++)
+        {
+            var p = UnityBridge.GetPosition(cur);
+            if (chain.Count == 0 || Vector3.Distance(p, chain[^1]) > 0.001f)
+            {
+                chain.Add(p);
+            }
+            if (cur == rodRoot)
+            {
+                break;
+            }
+            cur = UnityBridge.GetTransformParent(cur);
+        }
+        chain.Reverse();
+        if (chain.Count < 2)
+        {
+            chain.Insert(0, anchor);
+        }
+
+        tip = chain[^1];
+        // Bend is the largest distance of the blank from the straight butt-to-tip line.
+        for (var i = 1; i < chain.Count - 1; i++)
+        {
+            bend = MathF.Max(bend, PointToSegmentDist(chain[i], chain[0], tip));
+        }
+
+        var invSocket = UnityBridge.IsAlive(socketTr) ? UnityBridge.GetRotation(socketTr).Inverse : Quaternion.Identity;
+        var chainPts = chain.ToArray();
+        var rp = new Vector3[RodPointCount];
+        for (var i = 0; i < RodPointCount; i++)
+        {
+            EvaluatePolylineAndTangent(chainPts, i / (float)(RodPointCount - 1), out var pos, out _);
+            rp[i] = invSocket.Rotate(pos - anchor);
+        }
+        ptsB64 = PackVec3Array(rp);
+
+        var rodKey = !string.IsNullOrEmpty(detectedRodPrefab) ? detectedRodPrefab : NormalizeRodKey(rootName);
+        ClassifyRodClass(rodKey, detectedReelPrefab, detectedReel, maxDist, out style, out hasReel);
+        // Only names found in the game's rod and reel bundles are sent as prefabs. An unknown name
+        // stays empty, so receivers fall back to a default rod for the style.
+        rodPrefab = detectedRodPrefab;
+        reelPrefab = detectedReelPrefab;
+
+        if (!flag && rodKey != _lastLoggedRodName)
+        {
+            _lastLoggedRodName = rodKey;
+            ModLog.Info($"Local player holding fishing rod '{rodKey}' (reel='{reelPrefab}', style={style}, hasReel={hasReel}, length={maxDist:F2} m).");
+        }
+        return true;
+    }
+
     public static bool SampleLocalRod(
         nint rodSocketR,
         nint rodSocketL,

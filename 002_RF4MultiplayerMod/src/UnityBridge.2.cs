@@ -505,4 +505,35 @@ internal static partial class UnityBridge
         Pin(go != IntPtr.Zero && _icallGameObjectGetTransform != null
             ? _icallGameObjectGetTransform(go)
             : IntPtr.Zero);
+
+    /// <summary>
+    /// Ground height under worldPos from the active terrain. SampleHeight is relative to the
+    /// terrain, so the terrain's own Y is added. False when there is no active terrain or a call
+    /// gives no result.
+    /// </summary>
+    public static unsafe bool TrySampleTerrainHeight(Vector3 worldPos, out float height)
+    {
+        height = 0f;
+        if (_terrainGetActive == IntPtr.Zero || _terrainSampleHeight == IntPtr.Zero || _terrainGetPosition == IntPtr.Zero)
+        {
+            return false;
+        }
+        var terrain = Il2CppApi.Invoke(_terrainGetActive, IntPtr.Zero, null, "Terrain.get_activeTerrain");
+        if (!IsAlive(terrain))
+        {
+            return false;
+        }
+        // The Vector3 argument goes to Invoke as the address of the local, and both value results
+        // come back boxed.
+        var args = stackalloc IntPtr[1];
+        args[0] = (IntPtr)(&worldPos);
+        var sampled = Il2CppApi.Invoke(_terrainSampleHeight, terrain, args, "Terrain.SampleHeight");
+        var origin = Il2CppApi.Invoke(_terrainGetPosition, terrain, null, "Terrain.GetPosition");
+        if (sampled == IntPtr.Zero || origin == IntPtr.Zero)
+        {
+            return false;
+        }
+        height = *(float*)Il2CppApi.il2cpp_object_unbox(sampled) + (*(Vector3*)Il2CppApi.il2cpp_object_unbox(origin)).y;
+        return true;
+    }
 }

@@ -165,19 +165,19 @@ internal static partial class UnityBridge
         charControllerComp = IntPtr.Zero;
 
         // Priority 1: Camera parent hierarchy (the most stable anchor for the local player)
-        IntPtr root = TryFindControllerInParentChainOfTransform(camTr, out charControllerComp);
+        IntPtr root = FindCharacterControllerRoot(camTr, out charControllerComp);
         if (IsAlive(root)) return root;
 
         // Priority 2: CF_Fisher parent hierarchy
         IntPtr f = ResolveLocalFisherComponent(localFisherTr);
         IntPtr ftr = IsAlive(f) ? GetTransformFromComponent(f) : IntPtr.Zero;
         if (IsAlive(ftr)) {
-            root = TryFindControllerInParentChainOfTransform(ftr, out charControllerComp);
+            root = FindCharacterControllerRoot(ftr, out charControllerComp);
             if (IsAlive(root)) return root;
         }
 
         // Priority 3: the given CF_Fisher transform's own hierarchy
-        root = TryFindControllerInParentChainOfTransform(localFisherTr, out charControllerComp);
+        root = FindCharacterControllerRoot(localFisherTr, out charControllerComp);
         if (IsAlive(root)) return root;
         // Falling back to the resolved fisher transform comes before the shared-ancestor search,
         // so Priority 4 runs only when no fisher component resolved.

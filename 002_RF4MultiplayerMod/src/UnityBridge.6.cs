@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using Reloaded.Hooks.Definitions.Structs;
 using System.IO;
 using static RF4MultiplayerMod.Il2CppApi;
 
@@ -78,7 +77,7 @@ internal static partial class UnityBridge
             var rootHit = ResolvePlacedRodChain(renderTr, rodSocketR, ancestorCache, ancestorChain);
             // Two renderers in one rod collapse to a single entry, while two real rods
             // resolve to distinct roots.
-            if (rootHit.isRig || !IsAlive(rootHit.root) || !seenRoots.Add(rootHit.root)) continue;
+            if (rootHit.localChain || !IsAlive(rootHit.root) || !seenRoots.Add(rootHit.root)) continue;
             // A root under the character or a mod object is a carried rod, not a placed one.
             if (IsAlive(rodSocketL) && IsInsideCharacterOrModObject(rootHit.root, rodSocketL)) continue;
 
@@ -163,7 +162,7 @@ internal static partial class UnityBridge
             if (!IsAlive(renderTr)) continue;
 
             var rootHit = ResolvePlacedRodChain(renderTr, rodSocketR, ancestorCache, ancestorChain);
-            if (rootHit.isRig || !IsAlive(rootHit.root) || !seenRoots.Add(rootHit.root)) continue;
+            if (rootHit.localChain || !IsAlive(rootHit.root) || !seenRoots.Add(rootHit.root)) continue;
             if (IsAlive(rodSocketL) && IsInsideCharacterOrModObject(rootHit.root, rodSocketL)) continue;
 
             Vector3 rp = GetPosition(rootHit.root);

@@ -120,7 +120,7 @@ internal static partial class UnityBridge
 
             if (!string.IsNullOrEmpty(cleanName))
             {
-                string groupId = _baitIndex.TryGetValue(cleanName, out var db) ? db.groupId : "";
+                string groupId = _baitIndex.TryGetValue(cleanName, out var db) ? db.Item1 : "";
                 int tier = BaitCandidateTier(cleanName, groupId, rodPrefabHintsSpod);
                 // Each key keeps the highest tier seen among its renderers.
                 if (!candidates.TryGetValue(cleanName, out int score) || tier > score)
@@ -378,7 +378,7 @@ internal static partial class UnityBridge
             argsRT[0] = tmpRT;
             Il2CppApi.Invoke(_rtSetActive, IntPtr.Zero, argsRT, "RT.set_active(tmp)");
 
-            Rect srcRect = new(0f, 0f, 8f, 8f);
+            UnityRect srcRect = new() { x = 0f, y = 0f, width = 8f, height = 8f };
             int dx = 0, dy = 0;
             if (_tex2DReadPixels4 != IntPtr.Zero)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Reloaded.Hooks.Definitions;
 using static RF4MultiplayerMod.Il2CppApi;
 using static RF4MultiplayerMod.RigAndRodSync;
 

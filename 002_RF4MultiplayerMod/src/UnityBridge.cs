@@ -1,5 +1,3 @@
-using System.Numerics;
-
 namespace RF4MultiplayerMod;
 
 /// <summary>
@@ -260,102 +258,69 @@ internal static partial class UnityBridge
     private static nint _abUnloadMethod;
 
     // -- ICall delegate wrappers, cached at init time.
-    private delegate nint CameraGetMainDel();
     private static CameraGetMainDel _icallCameraGetMain = null!;
 
-    private delegate nint ComponentGetTransformDel(nint component);
     private static ComponentGetTransformDel _icallComponentGetTransform = null!;
 
-    private delegate nint GameObjectGetTransformDel(nint go);
     private static GameObjectGetTransformDel _icallGameObjectGetTransform = null!;
 
     /// <summary>
     /// Vector3, Quaternion, Color and Bounds cross the native boundary by value, so each must have
     /// exactly the engine's field layout, three, four, four and six floats.
     /// </summary>
-    private delegate Vector3 TransformGetVec3Del(nint tr);
     private static TransformGetVec3Del _icallTransformGetPos = null!;
 
-    private delegate void TransformSetVec3Del(nint tr, Vector3 v);
     private static TransformSetVec3Del _icallTransformSetPos = null!;
     private static TransformSetVec3Del _icallTransformSetLocalPos = null!;
     private static TransformGetVec3Del _icallTransformGetLocalScale = null!;
     private static TransformGetVec3Del _icallTransformGetLossyScale = null!;
     private static TransformSetVec3Del _icallTransformSetLocalScale = null!;
 
-    private delegate Quaternion TransformGetQuatDel(nint tr);
     private static TransformGetQuatDel _icallTransformGetRot = null!;
 
-    private delegate void TransformSetQuatDel(nint tr, Quaternion q);
     private static TransformSetQuatDel _icallTransformSetRot = null!;
     private static TransformGetQuatDel _icallTransformGetLocalRot = null!;
     private static TransformSetQuatDel _icallTransformSetLocalRot = null!;
 
-    private delegate void TransformSetParentDel(nint tr, nint parent, bool worldPositionStays);
     private static TransformSetParentDel _icallTransformSetParent = null!;
 
-    private delegate float TimeGetFloatDel();
     private static TimeGetFloatDel _icallTimeDeltaTime = null!;
     private static TimeGetFloatDel _icallTimeRealtime = null!;
-    private delegate int TimeGetIntDel();
     private static TimeGetIntDel _icallTimeFrameCount = null!;
 
-    private delegate int AnimStringToHashDel(nint s);
     private static AnimStringToHashDel _icallAnimStringToHash = null!;
-    private delegate bool AnimGetBoolIDDel(nint animator, int id);
     private static AnimGetBoolIDDel _icallAnimGetBoolID = null!;
-    private delegate void AnimSetBoolIDDel(nint animator, int id, bool v);
     private static AnimSetBoolIDDel _icallAnimSetBoolID = null!;
-    private delegate float AnimGetFloatIDDel(nint animator, int id);
     private static AnimGetFloatIDDel _icallAnimGetFloatID = null!;
-    private delegate void AnimSetFloatIDDel(nint animator, int id, float v);
     private static AnimSetFloatIDDel _icallAnimSetFloatID = null!;
-    private delegate int AnimGetIntIDDel(nint animator, int id);
     private static AnimGetIntIDDel _icallAnimGetIntID = null!;
-    private delegate void AnimSetIntIDDel(nint animator, int id, int v);
     private static AnimSetIntIDDel _icallAnimSetIntID = null!;
 
-    private delegate int LrGetIntDel(nint lr);
     private static LrGetIntDel _icallLrGetPosCount = null!;
-    private delegate void LrSetIntDel(nint lr, int v);
     private static LrSetIntDel _icallLrSetPosCount = null!;
-    private delegate bool LrGetBoolDel(nint lr);
     private static LrGetBoolDel _icallLrGetUseWorldSpace = null!;
-    private delegate void LrSetBoolDel(nint lr, bool v);
     private static LrSetBoolDel _icallLrSetUseWorldSpace = null!;
-    private delegate void LrSetFloatDel(nint lr, float v);
     private static LrSetFloatDel _icallLrSetStartWidth = null!;
     private static LrSetFloatDel _icallLrSetEndWidth = null!;
-    private delegate Vector3 LrGetPosDel(nint lr, int idx);
     private static LrGetPosDel _icallLrGetPos = null!;
-    private delegate void LrSetPosDel(nint lr, int idx, Vector3 v);
     private static LrSetPosDel _icallLrSetPos = null!;
-    private delegate Color LrGetColorDel(nint lr);
     private static LrGetColorDel _icallLrGetStartColor = null!;
-    private delegate void LrSetColorDel(nint lr, Color v);
     private static LrSetColorDel _icallLrSetStartColor = null!;
     private static LrSetColorDel _icallLrSetEndColor = null!;
 
-    private delegate void LightSetColorDel(nint l, Color v);
     private static LightSetColorDel _icallLightSetColor = null!;
 
     /// <summary>
     /// Bounds comes back through a ref parameter, not a return value, so the caller supplies the
     /// storage the engine writes into.
     /// </summary>
-    private delegate void RendererGetBoundsDel(nint renderer, ref Bounds outBounds);
     private static RendererGetBoundsDel _icallRendererGetBounds = null!;
 
     // AssetBundle + Shader delegates.
-    private delegate nint AbGetAllLoadedDel();
     private static AbGetAllLoadedDel _icallAbGetAllLoaded = null!;
-    private delegate nint AbLoadFromFileDel(nint path);
     private static AbLoadFromFileDel _icallAbLoadFromFile = null!;
-    private delegate nint AbGetAllAssetNamesDel(nint ab);
     private static AbGetAllAssetNamesDel _icallAbGetAllAssetNames = null!;
-    private delegate nint AbLoadAssetDel(nint ab, nint assetName);
     private static AbLoadAssetDel _icallAbLoadAsset = null!;
-    private delegate void AbUnloadDel(nint ab);
     private static AbUnloadDel _icallAbUnload = null!;
 
     /// <summary>
