@@ -5,7 +5,7 @@
 //
 //   RF4GameStub [--game-dir DIR] [--frames N | --seconds S] [--fps N] [--fixed-step]
 //               [--scene NAME] [--menu-frames N] [--script FILE] [--water Y] [--ground Y]
-//               [--mic-wav FILE] [--speaker-wav FILE]
+//               [--mic-wav FILE] [--speaker-wav FILE] [-region XX (as the launcher passes it; shown only)]
 //   RF4GameStub --install GAMEDIR [run options]   writes GAMEDIR/rf4_x64.exe, a script that starts
 //                                                 this program on GAMEDIR with those options
 //

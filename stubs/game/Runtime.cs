@@ -5,7 +5,6 @@
 // in Engine.cs; the exports reach this file through native/gameassembly.c.
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Text;
 
 namespace RF4GameStub;
 
