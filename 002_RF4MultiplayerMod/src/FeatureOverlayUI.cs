@@ -60,8 +60,10 @@ internal static class FeatureOverlayUI
     private static nint _camTr;
     private static nint _menuTm;
     private static nint _toastTm;
+    private static nint _sonarTm;
     private static string? _shownMenu;
     private static string? _shownToasts;
+    private static string? _shownSonar;
     private static Vector3 _camPos;
 
     private readonly record struct Row(string Text, Action? Act = null, int Field = -1)
@@ -145,8 +147,11 @@ internal static class FeatureOverlayUI
             if (_menuOpen) menuText = ComposeMenu(rows);
         }
 
+        string sonarText = FeatureBaitBoatAndSonar.IsSonarActive ? ComposeSonar() : "";
+
         // With nothing to show and nothing shown, no engine calls are made.
-        if (toastText.Length == 0 && menuText.Length == 0 && string.IsNullOrEmpty(_shownToasts) && string.IsNullOrEmpty(_shownMenu))
+        if (toastText.Length == 0 && menuText.Length == 0 && sonarText.Length == 0
+            && string.IsNullOrEmpty(_shownToasts) && string.IsNullOrEmpty(_shownMenu) && string.IsNullOrEmpty(_shownSonar))
             return;
         nint cam = UnityBridge.GetMainCamera();
         nint camTr = UnityBridge.IsAlive(cam) ? UnityBridge.GetTransformFromComponent(cam) : 0;
@@ -164,6 +169,34 @@ internal static class FeatureOverlayUI
             _shownMenu = menuText;
             UnityBridge.SetTextMeshText(_menuTm, menuText);
         }
+        if (sonarText != _shownSonar)
+        {
+            _shownSonar = sonarText;
+            UnityBridge.SetTextMeshText(_sonarTm, sonarText);
+        }
+    }
+
+    /// <summary>
+    /// The sonar's bottom profile as text rows: each column is one scan sample, each row a depth
+    /// band from the surface down to SonarMaxDepth; █ is the bottom, ◆ a fish.
+    /// </summary>
+    private static string ComposeSonar()
+    {
+        const int bands = 5;
+        float[] depths = FeatureBaitBoatAndSonar.SonarDepths, fish = FeatureBaitBoatAndSonar.SonarFishDepths;
+        float band = FeatureBaitBoatAndSonar.SonarMaxDepth / bands;
+        var sb = new StringBuilder();
+        sb.Append($"Эхолот: {FeatureBaitBoatAndSonar.SonarCurrentDepth:F1} м, рыб {FeatureBaitBoatAndSonar.SonarFishCount}, обзор {FeatureBaitBoatAndSonar.SonarScanRange:F0} м");
+        for (int r = 0; r < bands; r++)
+        {
+            sb.Append('\n');
+            for (int i = 0; i < depths.Length; i++)
+            {
+                bool fishHere = fish[i] > 0f && fish[i] >= r * band && fish[i] < (r + 1) * band;
+                sb.Append(depths[i] < (r + 1) * band ? '█' : fishHere ? '◆' : '·');
+            }
+        }
+        return sb.ToString();
     }
 
     // ------------------------------------------------------------------
@@ -171,16 +204,20 @@ internal static class FeatureOverlayUI
     // ------------------------------------------------------------------
     private static void EnsureTextMeshes(nint camTr)
     {
-        if (camTr == _camTr && UnityBridge.IsAlive(_menuTm) && UnityBridge.IsAlive(_toastTm)) return;
+        if (camTr == _camTr && UnityBridge.IsAlive(_menuTm) && UnityBridge.IsAlive(_toastTm) && UnityBridge.IsAlive(_sonarTm)) return;
         // A new camera (scene change) gets fresh text objects; the old ones go with their game
         // objects.
         if (UnityBridge.IsAlive(_menuTm)) UnityBridge.Destroy(UnityBridge.GetGameObjectFromComponent(_menuTm));
         if (UnityBridge.IsAlive(_toastTm)) UnityBridge.Destroy(UnityBridge.GetGameObjectFromComponent(_toastTm));
+        if (UnityBridge.IsAlive(_sonarTm)) UnityBridge.Destroy(UnityBridge.GetGameObjectFromComponent(_sonarTm));
         _camTr = camTr;
         _toastTm = CreateText(camTr, new Color(1f, 0.92f, 0.55f, 1f), new Vector3(0f, 0.25f, 0.6f));
         _menuTm = CreateText(camTr, new Color(1f, 1f, 1f, 1f), new Vector3(0f, -0.06f, 0.6f));
+        // The sonar panel sits at the lower right of the view.
+        _sonarTm = CreateText(camTr, new Color(0.55f, 0.9f, 1f, 1f), new Vector3(0.3f, -0.2f, 0.6f));
         _shownMenu = null;
         _shownToasts = null;
+        _shownSonar = null;
     }
 
     private static nint CreateText(nint camTr, Color color, Vector3 localPos)
@@ -448,6 +485,8 @@ internal static class FeatureOverlayUI
         rows.Add(new Row("Динамики: " + FeatureVoiceChat.CurrentOutputDeviceName, FeatureVoiceChat.CycleOutputDevice));
         rows.Add(new Row("Тест микрофона: " + (FeatureVoiceChat.IsEchoTest ? "ВКЛ" : "ВЫКЛ"), FeatureVoiceChat.ToggleEchoTest));
         rows.Add(new Row("Активация голосом: " + (FeatureVoiceChat.IsVoiceActivation ? "ВКЛ" : "ВЫКЛ"), FeatureVoiceChat.ToggleVoiceActivation));
+        rows.Add(new Row($"[Громкость голоса +10] ({FeatureVoiceChat.VolumePct}%)", () => FeatureVoiceChat.AdjustVolume(10)));
+        rows.Add(new Row("[Громкость голоса −10]", () => FeatureVoiceChat.AdjustVolume(-10)));
         // The nearest players by distance to the camera.
         var near = (_client?.GetRemotePlayersSnapshot() ?? new List<SyncPacket>())
             .OrderBy(p => Vector3.Distance(new Vector3(p.X, p.Y, p.Z), _camPos)).Take(5);

@@ -1,7 +1,8 @@
 // Stands in for the Windows devices the mod reaches through user32.dll and winmm.dll: the keyboard
 // (GetAsyncKeyState driven by the frame script), the game window's focus, one microphone (waveIn,
-// a generated tone or a WAV file's samples at real-time pace) and one speaker (waveOut, appended
-// to a WAV file). The exports reach this file through native/user32.c and native/winmm.c.
+// a generated tone or a WAV file's samples at real-time pace) and one speaker (waveOut; several
+// streams may be open at once, as the system mixer allows, and each finished buffer is appended to
+// a WAV file). The exports reach this file through native/user32.c and native/winmm.c.
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -27,7 +28,7 @@ internal static unsafe class Devices
         {
             "XBUTTON1" => 0x05, "SHIFT" => 0x10, "CONTROL" or "CTRL" => 0x11, "MENU" or "ALT" => 0x12,
             "CAPITAL" or "CAPSLOCK" => 0x14, "HOME" => 0x24, "LEFT" => 0x25, "UP" => 0x26, "RIGHT" => 0x27,
-            "DOWN" => 0x28, "INSERT" => 0x2D,
+            "DOWN" => 0x28, "INSERT" => 0x2D, "BACK" => 0x08, "RETURN" or "ENTER" => 0x0D, "ESCAPE" or "ESC" => 0x1B, "SPACE" => 0x20,
             _ => throw new ArgumentException("Unknown key name: " + name),
         };
     }
@@ -52,8 +53,8 @@ internal static unsafe class Devices
     private const uint WhdrDone = 1, WhdrPrepared = 2, WhdrInQueue = 0x10;
     private const int FlagsOffset = 24, BytesRecordedOffset = 12, LengthOffset = 8;
 
-    /// <summary>The one waveIn or waveOut device: its format and the queued WAVEHDRs, the head
-    /// one finishing at <see cref="Due"/> seconds.</summary>
+    /// <summary>The waveIn device or one waveOut stream: its format and the queued WAVEHDRs, the
+    /// head one finishing at <see cref="Due"/> seconds.</summary>
     private sealed class Wave
     {
         public nint Handle;
@@ -63,7 +64,10 @@ internal static unsafe class Devices
         public double Due;
     }
 
-    private static readonly Wave _in = new() { Handle = 0x1001 }, _out = new() { Handle = 0x2001 };
+    private static readonly Wave _in = new() { Handle = 0x1001 };
+    /// <summary>The speaker's open streams by handle.</summary>
+    private static readonly Dictionary<nint, Wave> _outs = new();
+    private static nint _nextOut = 0x2001;
     private static readonly Stopwatch _clock = Stopwatch.StartNew();
     private static short[] _micSamples = [];
     private static int _micPos;
@@ -107,7 +111,11 @@ internal static unsafe class Devices
     }
 
     private static double Now => _clock.Elapsed.TotalSeconds;
-    private static Wave? Dev(nint h) => h == _in.Handle && _in.Open ? _in : h == _out.Handle && _out.Open ? _out : null;
+    private static Wave? Dev(nint h)
+    {
+        if (h == _in.Handle) return _in.Open ? _in : null;
+        lock (_outs) return _outs.GetValueOrDefault(h);
+    }
     private static ref uint Flags(nint hdr) => ref *(uint*)(hdr + FlagsOffset);
     private static uint Length(nint hdr) => *(uint*)(hdr + LengthOffset);
     private static double Duration(Wave w, nint hdr) => (double)Length(hdr) / Math.Max(1, w.AvgBytesPerSec);
@@ -137,7 +145,14 @@ internal static unsafe class Devices
     private static uint InOpen(nint* handle, int device, byte* format, nuint callback, nuint instance, uint flags) => OpenDev(_in, handle, device, format);
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
-    private static uint OutOpen(nint* handle, int device, byte* format, nuint callback, nuint instance, uint flags) => OpenDev(_out, handle, device, format);
+    private static uint OutOpen(nint* handle, int device, byte* format, nuint callback, nuint instance, uint flags)
+    {
+        Wave w;
+        lock (_outs) w = new Wave { Handle = _nextOut++ };
+        uint rc = OpenDev(w, handle, device, format);
+        if (rc == 0) lock (_outs) _outs[w.Handle] = w;
+        return rc;
+    }
 
     /// <summary>Opens device 0 or the mapper (-1). The CALLBACK_EVENT handle is not signalled: on
     /// Linux a .NET wait handle is no OS handle, and the mod's timed waits poll WHDR_DONE.</summary>
@@ -186,7 +201,7 @@ internal static unsafe class Devices
         {
             if ((Flags(hdr) & WhdrPrepared) == 0) return 34; // WAVERR_UNPREPARED
             Flags(hdr) = (Flags(hdr) | WhdrInQueue) & ~WhdrDone;
-            if (w.Queue.Count == 0 && (w == _out || w.Started)) w.Due = Now + Duration(w, hdr);
+            if (w.Queue.Count == 0 && (w != _in || w.Started)) w.Due = Now + Duration(w, hdr);
             w.Queue.Enqueue(hdr);
             return 0;
         }
@@ -235,12 +250,13 @@ internal static unsafe class Devices
         {
             if (w.Queue.Count > 0) return 33; // WAVERR_STILLPLAYING
             w.Open = false;
+            lock (_outs) _outs.Remove(h);
             return 0;
         }
     }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
-    private static uint SetVolume(nint h, uint volume) => Dev(h) == _out ? 0u : 5u;
+    private static uint SetVolume(nint h, uint volume) => Dev(h) is { } w && w != _in ? 0u : 5u;
 
     /// <summary>Finishes the head buffer of each device when its time has come: the microphone
     /// fills it with samples, the speaker appends it to the WAV file.</summary>
@@ -249,7 +265,9 @@ internal static unsafe class Devices
         while (true)
         {
             Thread.Sleep(5);
-            foreach (var w in new[] { _in, _out })
+            Wave[] all;
+            lock (_outs) all = [_in, .. _outs.Values];
+            foreach (var w in all)
             {
                 lock (w)
                 {

@@ -2,8 +2,9 @@
 // classes the mod looks up, their methods as a table of (class, method name, parameter types) ->
 // body, and the icalls in their _Injected forms. GameObjects, Transforms (local values, world
 // values composed from the parents), components, scenes, time, camera, terrain height, the water
-// level, TextMesh text, LineRenderer points and renderer state live here; there is no rendering
-// and no physics. Getters and setters nothing else reads go to each object's property store.
+// level, TextMesh text, LineRenderer points, texture sizes and renderer state live here; there is
+// no rendering and no physics. Getters and setters nothing else reads go to each object's property
+// store.
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -210,6 +211,15 @@ internal static unsafe class Engine
         // The game's camera script; its compiled code is what the frame loop calls.
         M(_mainCam, "LateUpdate", "", (s, a) => 0, (nint)(delegate* unmanaged[Cdecl]<nint, nint, void>)&MainCamLateUpdate);
 
+        // Textures keep only their size (nothing is drawn); LoadImage reads it from a PNG's header.
+        // A UI RawImage shows a texture.
+        M(Runtime.Class("UnityEngine.Texture2D"), ".ctor", $"{I32},{I32}", (s, a) => { var t = Get<Obj>(s); t.Alive = true; SetSize(t, *(int*)a[0], *(int*)a[1]); return 0; });
+        Prop(texture, "width", I32, set: false);
+        Prop(texture, "height", I32, set: false);
+        Runtime.AddClass(mscorlib, "", "System.Byte[]", Runtime.ArrayClass);
+        M(Runtime.Class("UnityEngine.ImageConversion"), "LoadImage", "UnityEngine.Texture2D,System.Byte[]", (s, a) => Runtime.Box(Bool, LoadPng(Get<Obj>(a[0]), a[1])));
+        Prop(Runtime.AddClass(Runtime.AddImage("UnityEngine.UI.dll"), "UnityEngine.UI", "RawImage", behaviour), "texture", "UnityEngine.Texture");
+
         DefineIcalls();
     }
 
@@ -367,6 +377,36 @@ internal static unsafe class Engine
         });
     }
 
+    /// <summary>A texture of the given size, as the game's assets hold them.</summary>
+    public static Obj Texture(string name, int width, int height)
+    {
+        var t = Allocate(Runtime.Class("UnityEngine.Texture2D"));
+        t.Name = name;
+        t.Alive = true;
+        SetSize(t, width, height);
+        return t;
+    }
+
+    /// <summary>A texture's name and size for the scene print.</summary>
+    public static string TextureText(nint p) => Runtime.Objects.TryGetValue(p, out var t)
+        ? $"'{t.Name}' {BitConverter.ToInt32(PropBytes(t, "width", 4))}x{BitConverter.ToInt32(PropBytes(t, "height", 4))}" : "-";
+
+    private static void SetSize(Obj t, int width, int height)
+    {
+        t.Props["width"] = BitConverter.GetBytes(width);
+        t.Props["height"] = BitConverter.GetBytes(height);
+    }
+
+    /// <summary>ImageConversion.LoadImage for PNG data (the array's bytes from offset 32): the size
+    /// comes from the IHDR chunk; anything else fails as a broken image does.</summary>
+    private static bool LoadPng(Obj tex, nint array)
+    {
+        var b = new ReadOnlySpan<byte>((void*)(array + 32), (int)*(nint*)(array + 24));
+        if (b.Length < 24 || b[0] != 0x89 || !b[1..8].SequenceEqual("PNG\r\n\x1A\n"u8) || !b[12..16].SequenceEqual("IHDR"u8)) return false;
+        SetSize(tex, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(b[16..]), System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(b[20..]));
+        return true;
+    }
+
     private static byte[] PropBytes(Obj o, string name, int size) => o.Props.TryGetValue(name, out var v) && v is byte[] b ? b : new byte[size];
     private static byte[] Bytes<T>(T v) where T : unmanaged => new ReadOnlySpan<byte>(&v, sizeof(T)).ToArray();
     private static T Get<T>(nint p) where T : Obj => Runtime.Get<T>(p);
@@ -375,7 +415,7 @@ internal static unsafe class Engine
     private static nint Ref(Obj? o) => o?.P ?? 0;
 
     /// <summary>Unity's parameter hash is a CRC of the name; any stable hash does here.</summary>
-    private static int Hash(string s)
+    public static int Hash(string s)
     {
         uint h = 2166136261;
         foreach (char c in s) h = (h ^ c) * 16777619;

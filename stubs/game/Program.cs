@@ -10,8 +10,11 @@
 //                                                 this program on GAMEDIR with those options
 //
 // Script lines (# starts a comment): "<frame> down <key>", "<frame> up <key>" (key names as
-// F9, A, SHIFT, or virtual-key numbers) and "<frame> move <x> <y> <z>" (the local player's world
-// position).
+// F9, A, SHIFT, or virtual-key numbers), "<frame> move <x> <y> <z>" (the local player's world
+// position), "<frame> print" (prints the scene then, headed by the frame and the engine's time),
+// "<frame> boat <name> <x> <y> <z>" (a boat of the scene at that spot), "<frame> drive" (the
+// local player takes the helm of the last boat placed) and "<frame> scene <name>" (loads another
+// water scene, as travelling to another location does).
 using System.Globalization;
 using System.Numerics;
 using System.Reflection;
@@ -47,6 +50,7 @@ internal static unsafe class Program
             opt.GetValueOrDefault("speaker-wav", Path.Combine(gameDir, "rf4_stub_speaker.wav")));
         Engine.GroundY = ground;
         Scene.BuildPrefabs();
+        Bundles.Load();
         lock (Runtime.Gate)
         {
             if (menuFrames > 0) Scene.BuildMenu();
@@ -69,7 +73,7 @@ internal static unsafe class Program
                 Engine.RealTime = now;
                 Engine.FrameCount = frame;
                 if (frame == menuFrames + 1 && menuFrames > 0) Scene.BuildWater(sceneName, water);
-                foreach (var line in script) RunScriptLine(line, frame);
+                foreach (var line in script) RunScriptLine(line, frame, water);
                 cams = Engine.MainCams();
             }
             foreach (var cam in cams)
@@ -98,7 +102,7 @@ internal static unsafe class Program
 
     private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
-    private static void RunScriptLine(string line, int frame)
+    private static void RunScriptLine(string line, int frame, float water)
     {
         var p = line.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (p.Length < 2 || int.Parse(p[0]) != frame) return;
@@ -107,6 +111,13 @@ internal static unsafe class Program
             case "down": Devices.SetKey(Devices.KeyCode(p[2]), true); break;
             case "up": Devices.SetKey(Devices.KeyCode(p[2]), false); break;
             case "move": Scene.MovePlayer(new Vector3(F(p[2]), F(p[3]), F(p[4]))); break;
+            case "boat": Scene.PlaceBoat(p[2], new Vector3(F(p[3]), F(p[4]), F(p[5]))); break;
+            case "drive": Scene.Drive(); break;
+            case "scene": Scene.BuildWater(p[2], water); break;
+            case "print":
+                Console.WriteLine(FormattableString.Invariant($"RF4GameStub: scene at frame {frame} ({Engine.RealTime:F2} s)"));
+                Scene.Print(Console.Out);
+                break;
             default: throw new ArgumentException("Unknown script line: " + line);
         }
     }

@@ -1,6 +1,7 @@
 // Stands in for the game server's extra API (/api/rf4extra/...) that the mod's ExtraApiClient
 // calls: wallet and level, cases, fair, junk buyer, bait-boat hopper, clans and map marks. Replies
-// use the property names of the mod's Extra* types; all state lives in memory.
+// use the property names of the mod's Extra* types; all state lives in memory. A debug endpoint
+// lets tests put a player into a competition.
 using Microsoft.AspNetCore.Builder;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
@@ -78,6 +79,7 @@ internal sealed class PlayerState
     public long Gold = 20;
     public int Catches;
     public int KeepnetCount;
+    public bool InCompetition;
     public List<string> Purchases = new();
     public List<HopperItem> Hopper = new()
     {
@@ -146,10 +148,12 @@ internal sealed class ExtraApi
                 RecentWins = _recentWins,
                 p.Purchases,
                 Stations,
-                InCompetition = false,
+                p.InCompetition,
                 BoatRentRemainingSec = 0L,
             };
         }));
+        // Test hook: puts a player into a competition or takes them out.
+        app.MapPost("/api/rf4extra/debug/competition", (string player, bool on) => Locked(() => GetPlayer(player).InCompetition = on));
         app.MapGet("/api/rf4extra/hopper", (string player) => Locked(() => new { Ok = true, Items = GetPlayer(player).Hopper }));
         app.MapPost("/api/rf4extra/clans", (ExtraRequest r) => Locked(() => Clans(r)));
         app.MapPost("/api/rf4extra/cases", (ExtraRequest r) => Locked(() => OpenCase(r)));

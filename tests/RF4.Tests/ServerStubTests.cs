@@ -24,6 +24,7 @@ namespace RF4.Tests
 
         public string Thumbprint { get; }
         public string UpdatesDir { get; }
+        public string PemPath { get; }
 
         public StubServer() : this(Array.Empty<string>())
         {
@@ -34,7 +35,7 @@ namespace RF4.Tests
             string dir = TestDirs.NewDir();
             UpdatesDir = Path.Combine(dir, "updates");
             Directory.CreateDirectory(UpdatesDir);
-            string pem = Path.Combine(dir, "server.pem");
+            string pem = PemPath = Path.Combine(dir, "server.pem");
             string dll = typeof(StubServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "ServerStubDll").Value;
 
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
