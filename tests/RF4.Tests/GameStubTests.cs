@@ -11,11 +11,19 @@ namespace RF4.Tests
         [Fact]
         public void LaunchedGame_LoadsModThroughDoorstop_AndF9TogglesItInFrames()
         {
-            // The launcher installs the mod it carries (built from this repo) into a fresh game folder.
+            // The zip of the mod's build output (the one the launcher carries) is placed in the update
+            // cache, and the launcher installs it from there into a fresh game folder.
             TestDirs.UseFreshAppData();
+            Directory.CreateDirectory(UpdateManager.GetUpdatesCacheDir());
+            using (Stream bundle = typeof(ModManager).Assembly.GetManifestResourceStream("mp3dmod.zip"))
+            using (FileStream cached = File.Create(UpdateManager.GetCachedModZipPath()))
+            {
+                bundle.CopyTo(cached);
+            }
+            File.WriteAllText(UpdateManager.GetCachedModVersionPath(), "CACHED01");
             string exe = TestDirs.NewGameDir();
             string gameDir = Path.GetDirectoryName(exe);
-            ModManager.EnsureModReady(exe, "127.0.0.1", "Tester", true, new LauncherSettings { DisableRadio = true });
+            Assert.Contains("CACHED01", ModManager.EnsureModReady(exe, "127.0.0.1", "Tester", true, new LauncherSettings { DisableRadio = true }));
 
             string keys = Path.Combine(gameDir, "keys.txt");
             File.WriteAllText(keys, "360 down F9\n365 up F9\n400 down F9\n405 up F9\n");
