@@ -102,7 +102,7 @@ namespace RF4MultiplayerMod
         private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
 
         // Whether the actual game window has OS focus (vs. the console/explorer/alt-tab)
-        private static bool IsGameWindowFocused()
+        internal static bool IsGameWindowFocused()
         {
             IntPtr fg = GetForegroundWindow();
             if (fg == IntPtr.Zero) return false;

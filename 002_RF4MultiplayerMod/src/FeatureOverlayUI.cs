@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -19,12 +18,6 @@ internal static class FeatureOverlayUI
     [DllImport("user32.dll")]
     private static extern short GetAsyncKeyState(int vKey);
 
-    [DllImport("user32.dll")]
-    private static extern IntPtr GetForegroundWindow();
-
-    [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
-
     private const int VK_BACK = 0x08;
     private const int VK_RETURN = 0x0D;
     private const int VK_SHIFT = 0x10;
@@ -37,7 +30,6 @@ internal static class FeatureOverlayUI
     private const int MaxToasts = 4;
     private const int MaxVisibleRows = 14;
 
-    private static readonly uint MyPid = (uint)Process.GetCurrentProcess().Id;
     private static readonly ConcurrentQueue<Action> _unityActions = new();
     private static readonly object _toastLock = new();
     // Message and expiry in Environment.TickCount64 milliseconds, oldest first.
@@ -77,16 +69,7 @@ internal static class FeatureOverlayUI
     public static bool IsMenuOpen => _menuOpen;
 
     /// <summary>The foreground window belongs to this process.</summary>
-    public static bool IsGameWindowFocused
-    {
-        get
-        {
-            IntPtr fg = GetForegroundWindow();
-            if (fg == IntPtr.Zero) return false;
-            GetWindowThreadProcessId(fg, out uint pid);
-            return pid == MyPid;
-        }
-    }
+    public static bool IsGameWindowFocused => FeatureBaitBoatAndSonar.IsGameWindowFocused();
 
     public static void Initialize(ModConfig config, ExtraApiClient? extraApi, MultiplayerClient? client)
     {

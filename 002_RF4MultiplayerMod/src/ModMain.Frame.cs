@@ -72,16 +72,7 @@ namespace RF4MultiplayerMod
             if (now - _lastLocalAnimSearchTime < 2f) return;
             _lastLocalAnimSearchTime = now;
 
-            // Remote avatars and the bot carry animators of the same rig, so they are never taken
-            // as the local player.
-            var ignore = new HashSet<IntPtr>();
-            foreach (var kv in _avatars)
-            {
-                if (UnityBridge.IsAlive(kv.Value.AnimatorPtr)) ignore.Add(kv.Value.AnimatorPtr);
-            }
-            if (_testBotAvatar != null && UnityBridge.IsAlive(_testBotAvatar.AnimatorPtr)) ignore.Add(_testBotAvatar.AnimatorPtr);
-
-            IntPtr anim = UnityBridge.FindLocalPlayerAnimator(camTr, ignore);
+            IntPtr anim = UnityBridge.FindLocalPlayerAnimator(camTr, OwnAvatarAnimators());
             if (!UnityBridge.IsAlive(anim)) return;
             IntPtr fisherTr = UnityBridge.GetTransformFromComponent(anim);
             if (!UnityBridge.IsAlive(fisherTr)) return;
@@ -96,6 +87,21 @@ namespace RF4MultiplayerMod
             int liveBones = 0;
             foreach (var b in _localUpperBones) if (UnityBridge.IsAlive(b)) liveBones++;
             ModLog.Info($"Found local player rig '{UnityBridge.GetObjectName(fisherTr)}' (rodSocket={UnityBridge.IsAlive(_localRodSocket)}, rodSocketL={UnityBridge.IsAlive(_localRodSocketL)}, upperBones={liveBones}/{_localUpperBones.Length})");
+        }
+
+        /// <summary>
+        /// Animators of the remote avatars and the bot. They carry the same rig as the local player
+        /// and hold fish of their own, so the local searches skip them.
+        /// </summary>
+        private static HashSet<IntPtr> OwnAvatarAnimators()
+        {
+            var ignore = new HashSet<IntPtr>();
+            foreach (var kv in _avatars)
+            {
+                if (UnityBridge.IsAlive(kv.Value.AnimatorPtr)) ignore.Add(kv.Value.AnimatorPtr);
+            }
+            if (_testBotAvatar != null && UnityBridge.IsAlive(_testBotAvatar.AnimatorPtr)) ignore.Add(_testBotAvatar.AnimatorPtr);
+            return ignore;
         }
 
         private static IntPtr FindFirstChild(IntPtr rootTr, params string[] names)
@@ -383,11 +389,7 @@ namespace RF4MultiplayerMod
             if (now - _lastFishCheckTime < 0.3f) return;
             _lastFishCheckTime = now;
 
-            var ignore = new HashSet<IntPtr>();
-            foreach (var kv in _avatars)
-            {
-                if (UnityBridge.IsAlive(kv.Value.AnimatorPtr)) ignore.Add(kv.Value.AnimatorPtr);
-            }
+            var ignore = OwnAvatarAnimators();
 
             bool found = false;
             string key = "";

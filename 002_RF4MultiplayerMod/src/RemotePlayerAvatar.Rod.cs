@@ -517,33 +517,8 @@ namespace RF4MultiplayerMod
             bool keyChanged = !string.Equals(fishKey, _loadedFishKey, StringComparison.OrdinalIgnoreCase);
             if (keyChanged || (!UnityBridge.IsAlive(_realFishGo) && now >= _fishLoadFailUntil))
             {
-                _loadedFishKey = fishKey;
-                if (UnityBridge.IsAlive(_realFishGo)) UnityBridge.Destroy(_realFishGo);
-                _realFishGo = IntPtr.Zero;
-                _realFishTr = IntPtr.Zero;
-                nint prefab = UnityBridge.LoadRealFishPrefab(fishKey);
-                nint clone = UnityBridge.IsAlive(prefab) ? UnityBridge.Instantiate(prefab) : IntPtr.Zero;
-                if (UnityBridge.IsAlive(clone))
-                {
-                    UnityBridge.StripCloneComponents(clone);
-                    UnityBridge.EnsureRenderersVisible(clone);
-                    nint fishAnimator = UnityBridge.GetAnimatorInChildren(clone);
-                    if (UnityBridge.IsAlive(fishAnimator))
-                    {
-                        UnityBridge.SetBehaviourEnabled(fishAnimator, true);
-                        UnityBridge.AnimatorSetApplyRootMotion(fishAnimator, false);
-                        UnityBridge.AnimatorSetUpdateMode(fishAnimator, 0);
-                    }
-                    UnityBridge.SetActive(clone, true);
-                    _realFishMouthLocal = UnityBridge.ComputeFishLocalMouthOffset(clone);
-                    UnityBridge.ComputeFishLocalCenterAndLength(clone, out _realFishCenterLocal, out _realFishLengthLocal, out _realFishBottomYLocal);
-                    _realFishGo = clone;
-                    _realFishTr = UnityBridge.GetTransformFromGameObject(clone);
-                }
-                else
-                {
-                    _fishLoadFailUntil = now + 5f;
-                }
+                LoadRealFish(fishKey);
+                if (!UnityBridge.IsAlive(_realFishGo)) _fishLoadFailUntil = now + 5f;
             }
 
             Vector3 pull = lineAbove - hook;

@@ -2676,6 +2676,43 @@ namespace RF4MultiplayerMod
             }
         }
 
+        /// <summary>
+        /// Replaces the real fish clone with a fresh one of the fish key's prefab, set up to be
+        /// posed by hand. On failure _realFishGo is no longer alive.
+        /// </summary>
+        private void LoadRealFish(string fishKey)
+        {
+            _loadedFishKey = fishKey;
+            if (UnityBridge.IsAlive(_realFishGo))
+            {
+                UnityBridge.Destroy(_realFishGo);
+                _realFishGo = IntPtr.Zero;
+                _realFishTr = IntPtr.Zero;
+            }
+            var fishPrefab = UnityBridge.LoadRealFishPrefab(fishKey);
+            if (UnityBridge.IsAlive(fishPrefab))
+            {
+                var fishClone = UnityBridge.Instantiate(fishPrefab);
+                if (UnityBridge.IsAlive(fishClone))
+                {
+                    UnityBridge.StripCloneComponents(fishClone);
+                    UnityBridge.EnsureRenderersVisible(fishClone);
+                    var fishAnimator = UnityBridge.GetAnimatorInChildren(fishClone);
+                    if (UnityBridge.IsAlive(fishAnimator))
+                    {
+                        UnityBridge.SetBehaviourEnabled(fishAnimator, true);
+                        UnityBridge.AnimatorSetApplyRootMotion(fishAnimator, false);
+                        UnityBridge.AnimatorSetUpdateMode(fishAnimator, 0);
+                    }
+                    UnityBridge.SetActive(fishClone, true);
+                    _realFishMouthLocal = UnityBridge.ComputeFishLocalMouthOffset(fishClone);
+                    UnityBridge.ComputeFishLocalCenterAndLength(fishClone, out _realFishCenterLocal, out _realFishLengthLocal, out _realFishBottomYLocal);
+                    _realFishGo = fishClone;
+                    _realFishTr = UnityBridge.GetTransformFromGameObject(fishClone);
+                }
+            }
+        }
+
         private void UpdateHeldKeepnetFish(float dt, float now, Vector3 renderPos, float moveSpeed, SyncPacket pkt)
         {
             // Bit 131072 marks a fish held in the hands. It needs no rod shown and a fish name.
@@ -2696,35 +2733,7 @@ namespace RF4MultiplayerMod
             string fishKey = pkt.FishName;
             if (!UnityBridge.IsAlive(_realFishGo) || !string.Equals(fishKey, _loadedFishKey, StringComparison.OrdinalIgnoreCase))
             {
-                _loadedFishKey = fishKey;
-                if (UnityBridge.IsAlive(_realFishGo))
-                {
-                    UnityBridge.Destroy(_realFishGo);
-                    _realFishGo = IntPtr.Zero;
-                    _realFishTr = IntPtr.Zero;
-                }
-                var fishPrefab = UnityBridge.LoadRealFishPrefab(fishKey);
-                if (UnityBridge.IsAlive(fishPrefab))
-                {
-                    var fishClone = UnityBridge.Instantiate(fishPrefab);
-                    if (UnityBridge.IsAlive(fishClone))
-                    {
-                        UnityBridge.StripCloneComponents(fishClone);
-                        UnityBridge.EnsureRenderersVisible(fishClone);
-                        var fishAnimator = UnityBridge.GetAnimatorInChildren(fishClone);
-                        if (UnityBridge.IsAlive(fishAnimator))
-                        {
-                            UnityBridge.SetBehaviourEnabled(fishAnimator, true);
-                            UnityBridge.AnimatorSetApplyRootMotion(fishAnimator, false);
-                            UnityBridge.AnimatorSetUpdateMode(fishAnimator, 0);
-                        }
-                        UnityBridge.SetActive(fishClone, true);
-                        _realFishMouthLocal = UnityBridge.ComputeFishLocalMouthOffset(fishClone);
-                        UnityBridge.ComputeFishLocalCenterAndLength(fishClone, out _realFishCenterLocal, out _realFishLengthLocal, out _realFishBottomYLocal);
-                        _realFishGo = fishClone;
-                        _realFishTr = UnityBridge.GetTransformFromGameObject(fishClone);
-                    }
-                }
+                LoadRealFish(fishKey);
             }
             if (!UnityBridge.IsAlive(_realFishTr)) return;
 

@@ -29,8 +29,7 @@ internal static partial class RigAndRodSync
         hookWorld = Vector3.Zero;
         lineHex = _cachedLineHex;
 
-        var originIsP0 = true;
-        if (!IsUsableLocalLine(_cachedLineRenderer, rodButtWorld, rodTipWorld, hasReel, ref originIsP0))
+        if (!TryGetRodLine(_cachedLineRenderer, rodButtWorld, rodTipWorld, hasReel, default, out var count, out _, out _, out var originIsP0))
         {
             _cachedLineRenderer = nint.Zero;
             _cachedLeaderLr = nint.Zero;
@@ -40,7 +39,7 @@ internal static partial class RigAndRodSync
             }
             _lastLineScanTime = now;
             FindLocalLineRenderers(rodButtWorld, rodTipWorld, hasReel);
-            if (!IsUsableLocalLine(_cachedLineRenderer, rodButtWorld, rodTipWorld, hasReel, ref originIsP0))
+            if (!TryGetRodLine(_cachedLineRenderer, rodButtWorld, rodTipWorld, hasReel, default, out count, out _, out _, out originIsP0))
             {
                 _cachedLineRenderer = nint.Zero;
                 _cachedLeaderLr = nint.Zero;
@@ -49,7 +48,6 @@ internal static partial class RigAndRodSync
         }
 
         var lr = _cachedLineRenderer;
-        var count = UnityBridge.GetLinePositionCount(lr);
         // A reel line starts at the reel and runs through the guides, so the sampled part starts
         // at the vertex nearest the tip and ends at the far end of the line.
         FindClosestLinePassDist(lr, count, rodTipWorld, out var tipIdx);
@@ -92,23 +90,6 @@ internal static partial class RigAndRodSync
         return true;
     }
 
-    private static bool IsUsableLocalLine(nint lr, Vector3 rodButtWorld, Vector3 rodTipWorld, bool hasReel, ref bool originIsP0)
-    {
-        if (!UnityBridge.IsAlive(lr) || !UnityBridge.IsActiveInHierarchy(UnityBridge.GetGameObjectFromComponent(lr)))
-        {
-            return false;
-        }
-        var count = UnityBridge.GetLinePositionCount(lr);
-        if (count < 2)
-        {
-            return false;
-        }
-        // The line must still start at this rod, so a rod switch drops a line cached for another.
-        var p0 = UnityBridge.GetLinePositionWorld(lr, 0);
-        var pLast = UnityBridge.GetLinePositionWorld(lr, count - 1);
-        return DoesLineBelongToRod(p0, pLast, rodButtWorld, rodTipWorld, hasReel, ReadOnlySpan<(Vector3, Vector3)>.Empty, out originIsP0);
-    }
-
     private static void FindLocalLineRenderers(Vector3 rodButtWorld, Vector3 rodTipWorld, bool hasReel)
     {
         var lineRenderers = UnityBridge.FindAllLineRenderers();
@@ -118,30 +99,7 @@ internal static partial class RigAndRodSync
         var bestFarEnd = Vector3.Zero;
         foreach (var lr in lineRenderers)
         {
-            if (!UnityBridge.IsAlive(lr))
-            {
-                continue;
-            }
-            var lrGo = UnityBridge.GetGameObjectFromComponent(lr);
-            if (!UnityBridge.IsActiveInHierarchy(lrGo))
-            {
-                continue;
-            }
-            var lrName = UnityBridge.GetObjectName(lrGo);
-            if (lrName.StartsWith("RF4MP_", StringComparison.Ordinal)
-                || lrName.StartsWith("bob_", StringComparison.OrdinalIgnoreCase)
-                || IsExcludedWorldLineName(lrName.ToLowerInvariant()))
-            {
-                continue;
-            }
-            var count = UnityBridge.GetLinePositionCount(lr);
-            if (count < 2)
-            {
-                continue;
-            }
-            var p0 = UnityBridge.GetLinePositionWorld(lr, 0);
-            var pLast = UnityBridge.GetLinePositionWorld(lr, count - 1);
-            if (!DoesLineBelongToRod(p0, pLast, rodButtWorld, rodTipWorld, hasReel, ReadOnlySpan<(Vector3, Vector3)>.Empty, out var originIsP0))
+            if (!TryGetRodLine(lr, rodButtWorld, rodTipWorld, hasReel, default, out var count, out var p0, out var pLast, out var originIsP0))
             {
                 continue;
             }

@@ -1493,6 +1493,50 @@ internal static partial class RigAndRodSync
         return true;
     }
 
+    /// <summary>
+    /// A live, active game line renderer with at least two points whose origin is at this rod.
+    /// </summary>
+    private static bool TryGetRodLine(nint lr, Vector3 rodButtWorld, Vector3 rodTipWorld, bool hasReel,
+        ReadOnlySpan<(Vector3 butt, Vector3 tip)> otherRods, out int count, out Vector3 p0, out Vector3 pLast, out bool originIsP0)
+    {
+        count = 0;
+        p0 = pLast = Vector3.Zero;
+        originIsP0 = true;
+        if (!UnityBridge.IsAlive(lr))
+        {
+            return false;
+        }
+        var lrGo = UnityBridge.GetGameObjectFromComponent(lr);
+        if (!UnityBridge.IsActiveInHierarchy(lrGo))
+        {
+            return false;
+        }
+        var lrName = UnityBridge.GetObjectName(lrGo);
+        // The mod's own renderers and bobber lines are never taken as real fishing lines.
+        if (lrName.StartsWith("RF4MP_", StringComparison.Ordinal))
+        {
+            return false;
+        }
+        if (lrName.StartsWith("bob_", StringComparison.OrdinalIgnoreCase))
+        {
+            return false;
+        }
+        if (IsExcludedWorldLineName(lrName.ToLowerInvariant()))
+        {
+            return false;
+        }
+
+        count = UnityBridge.GetLinePositionCount(lr);
+        if (count < 2)
+        {
+            return false;
+        }
+
+        p0 = UnityBridge.GetLinePositionWorld(lr, 0);
+        pLast = UnityBridge.GetLinePositionWorld(lr, count - 1);
+        return DoesLineBelongToRod(p0, pLast, rodButtWorld, rodTipWorld, hasReel, otherRods, out originIsP0);
+    }
+
     public static Vector3 SampleLineEndpointForStandRod(
         Vector3 rodAnchorWorld,
         Vector3 rodTipWorld,
@@ -1513,44 +1557,12 @@ internal static partial class RigAndRodSync
 
             foreach (var lr in lineRenderers)
             {
-                if (!UnityBridge.IsAlive(lr))
+                if (!TryGetRodLine(lr, rodAnchorWorld, rodTipWorld, hasReel, otherRods, out var count, out var p0, out var pLast, out var originIsP0))
                 {
                     continue;
                 }
-                var lrGo = UnityBridge.GetGameObjectFromComponent(lr);
-                if (!UnityBridge.IsActiveInHierarchy(lrGo))
-                {
-                    continue;
-                }
-                var lrName = UnityBridge.GetObjectName(lrGo);
-                // The mod's own renderers and bobber lines are never taken as real fishing lines.
-                if (lrName.StartsWith("RF4MP_", StringComparison.Ordinal))
-                {
-                    continue;
-                }
-                if (lrName.StartsWith("bob_", StringComparison.OrdinalIgnoreCase))
-                {
-                    continue;
-                }
-                if (IsExcludedWorldLineName(lrName.ToLowerInvariant()))
-                {
-                    continue;
-                }
-
-                var count = UnityBridge.GetLinePositionCount(lr);
-                if (count < 2)
-                {
-                    continue;
-                }
-
-                var p0 = UnityBridge.GetLinePositionWorld(lr, 0);
-                var pLast = UnityBridge.GetLinePositionWorld(lr, count - 1);
                 var lineLen = Vector3.Distance(p0, pLast);
                 if (lineLen < 0.35f || lineLen > 300f)
-                {
-                    continue;
-                }
-                if (!DoesLineBelongToRod(p0, pLast, rodAnchorWorld, rodTipWorld, hasReel, otherRods, out var originIsP0))
                 {
                     continue;
                 }
