@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -17,19 +16,6 @@ namespace RF4.Tests
             _server = server;
         }
 
-        /// <summary>A reply of the server stand-in's extra API: GET path, or POST json to it.</summary>
-        private JsonElement Extra(string path, string postJson = null)
-        {
-            var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => c.Thumbprint == _server.Thumbprint };
-            using (var http = new HttpClient(handler))
-            {
-                string url = "https://127.0.0.1/api/rf4extra/" + path;
-                string json = postJson == null ? http.GetStringAsync(url).Result
-                    : http.PostAsync(url, new StringContent(postJson, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
-                return JsonDocument.Parse(json).RootElement;
-            }
-        }
-
         [Fact]
         public void F4BaitBoat_SailsOnTheWater_AndItsDropTakesOneItemFromTheServersHopper()
         {
@@ -43,7 +29,7 @@ namespace RF4.Tests
             float[] p = Enumerable.Range(1, 3).Select(i => float.Parse(boat.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
             Assert.True(p[0] > 0.5f && p[2] > 5f && Math.Abs(p[1] - 0.08f) < 0.05f, boat.Value); // launched 4.5 m ahead, then moved
             Assert.Contains("Сброшено из рюкзака: Пеллетс 8 мм", output);
-            var qty = Extra("hopper?player=BoatB").GetProperty("Items").EnumerateArray().ToDictionary(i => i.GetProperty("ItemId").GetInt32(), i => i.GetProperty("Qty").GetInt64());
+            var qty = _server.Extra("hopper?player=BoatB").GetProperty("Items").EnumerateArray().ToDictionary(i => i.GetProperty("ItemId").GetInt32(), i => i.GetProperty("Qty").GetInt64());
             Assert.Equal(new long[] { 5, 2, 2 }, new[] { qty[101], qty[102], qty[103] });
         }
 
@@ -66,7 +52,7 @@ namespace RF4.Tests
 
             int end = output.IndexOf("RF4GameStub: scene 'lake_stub' after", StringComparison.Ordinal);
             Assert.True(end > 0, output);
-            JsonElement mark = Extra("marks", "{\"action\":\"list\",\"scene\":\"lake_stub\"}").GetProperty("Marks").EnumerateArray().Single();
+            JsonElement mark = _server.Extra("marks", new { action = "list", scene = "lake_stub" }).GetProperty("Marks").EnumerateArray().Single();
             Assert.Equal(("MarkB", 12f, 7f), (mark.GetProperty("Author").GetString(), mark.GetProperty("X").GetSingle(), mark.GetProperty("Z").GetSingle()));
             Assert.Matches(@"RF4MP_Mark_" + mark.GetProperty("Id").GetString() + @" active=True pos=\(12\.00, [\d.]+, 7\.00\)", output.Substring(0, end));
             Assert.Contains("text=\"Точка 12:7 (0м)\"", output.Substring(0, end));

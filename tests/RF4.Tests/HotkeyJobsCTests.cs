@@ -23,13 +23,9 @@ namespace RF4.Tests
             line.Split("pos=(")[1].Split(')')[0].Split(", ").Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
 
         [Fact]
-        public async Task PhotoMode_OpenShores_ReturnToBase_RefusedInCompetition()
+        public void PhotoMode_OpenShores_ReturnToBase_RefusedInCompetition()
         {
-            var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => c.Thumbprint == _server.Thumbprint };
-            using (var http = new HttpClient(handler))
-            {
-                (await http.PostAsync("https://127.0.0.1/api/rf4extra/debug/competition?player=Racer&on=true", null)).EnsureSuccessStatusCode();
-            }
+            Assert.True(_server.Extra("debug/competition?player=Racer&on=true", new { }).GetBoolean());
             // Both stand at a base, walk off and press Ctrl+B; then Ctrl+O brings the barriers back
             // and F10 with W flies the camera 6 m forward.
             const string script = "10 move 10 0.5 5\n600 move 30 0.5 40\n630 down CTRL\n632 down B\n636 up B\n638 up CTRL\n" +

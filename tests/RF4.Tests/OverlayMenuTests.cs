@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -15,7 +14,6 @@ namespace RF4.Tests
         public const string Player = "Overlay";
         public const int ToastFrom = 420, ToastTo = 1020;
         private readonly StubServer _server = new StubServer();
-        private readonly HttpClient _http;
         private readonly List<string> _script = new();
         private readonly Dictionary<string, int> _snaps = new();
         private int _f = ToastTo + 60;
@@ -25,7 +23,6 @@ namespace RF4.Tests
 
         public OverlayRun()
         {
-            _http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, c, _, _) => c.Thumbprint == _server.Thumbprint });
             try
             {
                 Output = Run();
@@ -61,7 +58,7 @@ namespace RF4.Tests
             GameRun run = GameRun.Install(Player).Start(string.Join("\n", _script), _server.PemPath, "--frames", (_f + 10).ToString());
             // The backpack loses one item on the server after the mod has read it at scene load.
             WaitForPrint(run, "gadgets");
-            JsonElement item = Get("hopper?player=" + Player).GetProperty("Items")[0];
+            JsonElement item = _server.Extra("hopper?player=" + Player).GetProperty("Items")[0];
             Post("hopper", new { action = "drop", player = Player, guid = item.GetProperty("Guid").GetString() });
             WaitForPrint(run, "renamed");
             MarkOnServerAfterRename = Post("marks", new { action = "list", scene = "lake_stub" }).GetProperty("Marks")[0].GetProperty("Label").GetString();
@@ -101,14 +98,10 @@ namespace RF4.Tests
 
         public string Scene(string snap) => Prints().Single(p => p.Frame == _snaps[snap]).Text;
 
-        public JsonElement Post(string path, object body) =>
-            JsonDocument.Parse(_http.PostAsJsonAsync("https://127.0.0.1/api/rf4extra/" + path, body).Result.Content.ReadAsStringAsync().Result).RootElement;
-
-        public JsonElement Get(string path) => JsonDocument.Parse(_http.GetStringAsync("https://127.0.0.1/api/rf4extra/" + path).Result).RootElement;
+        public JsonElement Post(string path, object body) => _server.Extra(path, body);
 
         public void Dispose()
         {
-            _http.Dispose();
             _server.Dispose();
         }
     }

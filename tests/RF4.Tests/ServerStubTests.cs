@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Net.Http.Json;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using RF4LocalLauncher;
 using RF4MultiplayerMod;
 using Xunit;
@@ -56,6 +58,17 @@ namespace RF4.Tests
             setenv("SSL_CERT_FILE", pem, 1);
         }
 
+        private HttpClient _http;
+
+        /// <summary>A reply of the stand-in's extra API: GET path, or POST body as JSON to it.</summary>
+        public JsonElement Extra(string path, object body = null)
+        {
+            _http ??= new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, c, _, _) => c.Thumbprint == Thumbprint });
+            string url = "https://127.0.0.1/api/rf4extra/" + path;
+            string json = body == null ? _http.GetStringAsync(url).Result : _http.PostAsJsonAsync(url, body).Result.Content.ReadAsStringAsync().Result;
+            return JsonDocument.Parse(json).RootElement;
+        }
+
         internal static StubServer WithArgs(params string[] args) => new StubServer(args);
 
         [DllImport("libc")]
@@ -63,6 +76,7 @@ namespace RF4.Tests
 
         public void Dispose()
         {
+            _http?.Dispose();
             _process.Kill();
             _process.WaitForExit();
             _process.Dispose();
