@@ -70,6 +70,7 @@ namespace RF4LocalLauncher
             {
                 settings.Enable3DPlayers = on;
                 ModManager.SetDoorstopEnabled(gamePathBox.Text.Trim(), on);
+                settings.Save();
             }));
 
             StackPanel modules = new StackPanel();

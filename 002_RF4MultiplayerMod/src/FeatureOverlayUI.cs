@@ -457,8 +457,22 @@ internal static class FeatureOverlayUI
         }
         if (_config.EnableCastableSonar)
             rows.Add(new Row(FeatureBaitBoatAndSonar.IsSonarActive ? "[Эхолот: выключить]" : "[Эхолот: включить]", ModMain.TriggerSonarFromUi));
+        // The nearest players by distance to the camera.
+        var near = (_client?.GetRemotePlayersSnapshot() ?? new List<SyncPacket>())
+            .OrderBy(p => Vector3.Distance(new Vector3(p.X, p.Y, p.Z), _camPos)).Take(5).ToList();
         if (_config.EnableBoatPassenger)
+        {
             rows.Add(new Row("[Пассажир лодки / квадроцикла]", ModMain.TriggerBoatPassengerFromUi));
+            string myId = _client?.PlayerId ?? "";
+            foreach (var p in near)
+            {
+                string id = p.Id, name = p.Name;
+                // A player riding as my passenger gets the row that puts them ashore instead.
+                rows.Add(myId.Length > 0 && p.BoatDriverId == myId
+                    ? new Row($"[Высадить с борта: {name}]", () => FeatureWorldAndQoL.KickBoatPassenger(id, name))
+                    : new Row($"[Пригласить на борт: {name}]", () => FeatureWorldAndQoL.InvitePlayerToBoat(id, name)));
+            }
+        }
         if (_config.EnablePhotoMode)
             rows.Add(new Row("[Фоторежим]", ModMain.TriggerPhotoModeFromUi));
         rows.Add(new Row("[На базу]", ModMain.TriggerReturnToBaseFromUi));
@@ -470,9 +484,6 @@ internal static class FeatureOverlayUI
         rows.Add(new Row("Активация голосом: " + (FeatureVoiceChat.IsVoiceActivation ? "ВКЛ" : "ВЫКЛ"), FeatureVoiceChat.ToggleVoiceActivation));
         rows.Add(new Row($"[Громкость голоса +10] ({FeatureVoiceChat.VolumePct}%)", () => FeatureVoiceChat.AdjustVolume(10)));
         rows.Add(new Row("[Громкость голоса −10]", () => FeatureVoiceChat.AdjustVolume(-10)));
-        // The nearest players by distance to the camera.
-        var near = (_client?.GetRemotePlayersSnapshot() ?? new List<SyncPacket>())
-            .OrderBy(p => Vector3.Distance(new Vector3(p.X, p.Y, p.Z), _camPos)).Take(5);
         foreach (var p in near)
         {
             string id = p.Id, name = p.Name;
@@ -487,6 +498,7 @@ internal static class FeatureOverlayUI
     {
         string scene = UnityBridge.GetActiveSceneName();
         var marks = api.CurrentSceneMarks.ToArray();
+        rows.Add(new Row("3D-буи меток: " + (FeatureWorldAndQoL.ShowWorldBeacons ? "ВКЛ" : "ВЫКЛ"), FeatureWorldAndQoL.ToggleWorldBeacons));
         if (marks.Length == 0) rows.Add(new Row("Меток на этом водоёме нет"));
         foreach (var m in marks)
         {

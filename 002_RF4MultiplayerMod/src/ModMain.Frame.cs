@@ -337,7 +337,6 @@ namespace RF4MultiplayerMod
             FeatureWorldAndQoL.RecordBaseSpawnIfNeeded(_currentScene, feet, inBoat || inAtv, riding);
             FeatureWorldAndQoL.UpdateSmartBoatRent(_config, _localFisherTr, feet, inBoat, hasHookedFish, now);
             FeatureWorldAndQoL.UpdateMapMarkBeacons(_extraApi?.CurrentSceneMarks!, feet, camPos, now);
-            FeatureWorldAndQoL.UpdatePassengerPierBoatSuppression(riding && !FeatureWorldAndQoL.IsRidingAtv, feet, now);
             RemotePlayerAvatar.UpdateParkedAtvVisibility(inAtv, feet, UnityBridge.IsAlive(_sceneAtvTr) ? UnityBridge.GetGameObjectFromComponent(_sceneAtvTr) : IntPtr.Zero);
             RemotePlayerAvatar.UpdateDockBoatVisibility(riding && !FeatureWorldAndQoL.IsRidingAtv, feet);
             FeatureBaitBoatAndSonar.UpdateFrame(_config, _extraApi, _localFisherTr, _localAnimator, feet, yaw, pkt, _lastRemoteList, dt, now);

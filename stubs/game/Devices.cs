@@ -21,9 +21,9 @@ internal static unsafe class Devices
     {
         string n = name.ToUpperInvariant();
         if (n.StartsWith("0X")) return Convert.ToInt32(n[2..], 16);
+        if (n.Length == 1) return n[0];
         if (int.TryParse(n, out int code)) return code;
         if (n.Length > 1 && n[0] == 'F' && int.TryParse(n[1..], out int f)) return 0x6F + f;
-        if (n.Length == 1) return n[0];
         return n switch
         {
             "XBUTTON1" => 0x05, "SHIFT" => 0x10, "CONTROL" or "CTRL" => 0x11, "MENU" or "ALT" => 0x12,

@@ -63,5 +63,39 @@ namespace RF4.Tests
             Assert.Contains("[BoatPassenger] Disembarked (boat): Хозяин лодки Driver высадил вас", rider.ModLog);
             Assert.Contains("\n  Player active=True pos=(4.00, 0.65, 7.25) parent=-", scenes[2]);
         }
+
+        [Fact]
+        public void F11_InvitesAboardALockedBoat_PutsThePassengerAshore_AndSwitchesTheMarkBuoys()
+        {
+            GameRun driver = GameRun.Install("Captain");
+            GameRun guest = GameRun.Install("Guest");
+            // The driver locks the boat (Alt+L) and, in F11's «Радио и Гаджеты» (two tabs left of
+            // «Статус»), takes the invitation row four below the first. The guest's F3 boards at once;
+            // the same row then puts the guest ashore. Ashore, the guest marks a spot (Ctrl+R) and
+            // switches the buoys off and on with the first row of «Метки» (one tab left).
+            const string boat = "10 boat aluboat_01 4 0 6\n";
+            driver.Start(boat + "10 drive\n480 down ALT\n482 down L\n486 up L\n488 up ALT\n" +
+                Keys(560, "F11", "LEFT", "LEFT", "DOWN", "DOWN", "DOWN", "DOWN", "RETURN") + "760 print\n" + Keys(780, "RETURN"),
+                _server.PemPath, "--frames", "1200", "--fixed-step");
+            guest.Start(boat + Keys(660, "F3") + "900 move 12 0.5 7\n920 down CTRL\n922 down R\n926 up R\n928 up CTRL\n980 print\n" +
+                Keys(1000, "F11", "LEFT", "RETURN") + "1040 print\n" + Keys(1060, "RETURN") + "1100 print\n",
+                _server.PemPath, "--frames", "1200", "--fixed-step");
+            string menu = driver.WaitForEnd().Split("RF4GameStub: scene ")[1];
+            string[] scenes = guest.WaitForEnd().Split("RF4GameStub: scene ");
+
+            Assert.Contains("[BoatControl] Invited 'Guest'", driver.ModLog);
+            Assert.Contains("[BoatPassenger] Boarded boat of 'Captain'", guest.ModLog);
+            Assert.DoesNotContain("Sent boarding request", guest.ModLog);
+            Assert.Contains("> [Высадить с борта: Guest]", menu);
+            Assert.Contains("[BoatPassenger] Disembarked (boat): Хозяин лодки Captain высадил вас", guest.ModLog);
+            Assert.Contains("RF4MP_Mark_", scenes[1]);
+            Assert.Contains("> 3D-буи меток: ВЫКЛ", scenes[2]);
+            Assert.DoesNotContain("RF4MP_Mark_", scenes[2]);
+            Assert.Contains("RF4MP_Mark_", scenes[3]);
+        }
+
+        /// <summary>Script lines pressing each key in turn, 6 frames apart, from frame f.</summary>
+        private static string Keys(int f, params string[] keys) =>
+            string.Concat(keys.Select((k, i) => $"{f + 6 * i} down {k}\n{f + 6 * i + 2} up {k}\n"));
     }
 }

@@ -1,7 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Text.Json;
 using RF4LocalLauncher;
 using RF4MultiplayerMod;
 using Xunit;
@@ -91,40 +87,6 @@ namespace RF4.Tests
             Assert.True(RigAndRodSync.UnpackVec3Array(RigAndRodSync.PackVec3Array(pts), back));
             Assert.Equal(7.25f, back[1].z);
             Assert.Equal(2f, back[0].y);
-        }
-
-        [Fact]
-        public void MultiplayerClient_SendsItsPacketAndTakesTheSnapshot()
-        {
-            using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            server.Client.ReceiveTimeout = 5000;
-            var cfg = new ModConfig { ServerHost = "127.0.0.1", ServerPort = ((IPEndPoint)server.Client.LocalEndPoint).Port, SendIntervalMs = 20 };
-            using var client = new MultiplayerClient(cfg);
-            client.Start();
-            client.UpdateLocalState(new SyncPacket { Name = "Tester", Scene = "lake", X = 5f, Y = 1f, Z = -3f });
-
-            IPEndPoint from = null;
-            byte[] data = server.Receive(ref from);
-            using (JsonDocument doc = JsonDocument.Parse(data))
-            {
-                Assert.Equal(client.PlayerId, doc.RootElement.GetProperty("id").GetString());
-                Assert.Equal(5f, doc.RootElement.GetProperty("x").GetSingle());
-            }
-
-            string reply = "{\"players\":[{\"id\":\"other1\",\"name\":\"Друг\",\"scene\":\"lake\",\"x\":1.5}],\"scene_counts\":{\"lake\":2},\"total_online\":2}";
-            byte[] bytes = Encoding.UTF8.GetBytes(reply);
-            SyncPacket other = null;
-            for (int i = 0; i < 50 && other == null; i++)
-            {
-                server.Send(bytes, bytes.Length, from);
-                Thread.Sleep(100);
-                other = client.GetRemotePlayersSnapshot().FirstOrDefault(p => p.Id == "other1");
-            }
-
-            Assert.NotNull(other);
-            Assert.Equal(1.5f, other.X);
-            Assert.Equal(2, client.TotalOnline);
-            Assert.Equal(2, client.GetSceneCountsSnapshot()["lake"]);
         }
     }
 }

@@ -49,7 +49,7 @@ namespace RF4.Tests
             Press("RIGHT"); Snap("cases", 30); Press("RETURN"); Snap("opened", 150);
             Press("RIGHT"); Press("RIGHT"); Press("DOWN"); Press("RETURN"); Snap("sold", 150);
             Press("RIGHT"); Snap("gadgets", 30); _f += 120; Press("RETURN"); Snap("backpack", 150);
-            Press("RIGHT"); Press("RETURN"); Press("DOWN");
+            Press("RIGHT"); Press("DOWN"); Press("RETURN"); Press("DOWN");
             for (int i = 0; i < 16; i++) Press("BACK");
             Type("Dom"); Press("DOWN"); Press("DOWN"); Press("RETURN"); Snap("renamed", 150); _f += 120;
             Press("DOWN"); Press("DOWN"); Press("RETURN"); Snap("removed", 150);

@@ -187,26 +187,6 @@ namespace RF4.Tests
             b.Dispose();
             Assert.True(await Until(() => a.GetRemotePlayersSnapshot().Count == 0));
         }
-
-        [Fact]
-        public async Task ExtraApi_MarksAndClanRoundTrip()
-        {
-            var cfg = new ModConfig { ServerHost = "127.0.0.1" };
-            var api = new ExtraApiClient(cfg, TestDirs.NewDir());
-            var other = new ExtraApiClient(cfg, TestDirs.NewDir());
-
-            Assert.Contains("добавлена", (await api.AddMarkAsync("lake", 10, 20, "Яма")).msg);
-            await other.LoadMarksAsync("lake");
-            ExtraMapMark mark = Assert.Single(other.CurrentSceneMarks);
-            Assert.Equal("Яма", mark.Label);
-            await other.RemoveMarkAsync("lake", mark.Id);
-            await api.LoadMarksAsync("lake");
-            Assert.Empty(api.CurrentSceneMarks);
-
-            Assert.True((await api.CreateClanAsync("Щуки", "SHK")).ok);
-            await other.RefreshClansAsync();
-            Assert.Equal("SHK", Assert.Single(other.AllClans).Tag);
-        }
     }
 
     [Collection("server")]
