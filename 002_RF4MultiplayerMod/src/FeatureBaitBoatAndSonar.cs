@@ -559,10 +559,10 @@ namespace RF4MultiplayerMod
                     if (!ok)
                     {
                         FeatureOverlayUI.ShowToast("Сброс отменён: " + err, 4f);
-                        if (err.Contains("закончилась", StringComparison.OrdinalIgnoreCase))
+                        if (err.Contains("закончилась", StringComparison.OrdinalIgnoreCase) && _loadedGuid == guid)
                         {
-                            // An "out of stock" error text empties the hopper. Other errors leave
-                            // the hopper as it was.
+                            // An "out of stock" error text empties the hopper, unless another item
+                            // was loaded meanwhile. Other errors leave the hopper as it was.
                             _hopperCount = 0;
                         }
                         return;
@@ -570,9 +570,10 @@ namespace RF4MultiplayerMod
 
                     string dropName = !string.IsNullOrEmpty(name) ? name : itemName;
                     // Decrement by one, but never above what the server still holds, and never
-                    // below zero. With hopper 4 and remQty 2 the result is 2.
-                    _hopperCount = Math.Max(0, Math.Min(_hopperCount - 1, (int)remQty));
-                    if (remQty <= 0)
+                    // below zero. With hopper 4 and remQty 2 the result is 2. An item loaded in
+                    // place of the dropped one meanwhile is left as it is.
+                    if (_loadedGuid == guid) _hopperCount = Math.Max(0, Math.Min(_hopperCount - 1, (int)remQty));
+                    if (remQty <= 0 && _loadedGuid == guid)
                     {
                         _loadedGuid = "";
                         _loadedName = "";

@@ -212,8 +212,8 @@ namespace RF4MultiplayerMod
         public void Start()
         {
             if (_running) return;
-            // Set before the socket exists, so a failed start leaves _running true and a second
-            // Start call returns at once.
+            // Set before the socket exists; a failed start clears it again, so a later Start call
+            // tries once more.
             _running = true;
 
             try
@@ -230,6 +230,7 @@ namespace RF4MultiplayerMod
                 if (addr == null)
                 {
                     ModLog.Error("Could not resolve server host: " + _serverHost);
+                    _running = false;
                     return;
                 }
 
@@ -249,6 +250,7 @@ namespace RF4MultiplayerMod
             catch (Exception e)
             {
                 ModLog.Error("Failed to start MultiplayerClient", e);
+                _running = false;
             }
         }
 

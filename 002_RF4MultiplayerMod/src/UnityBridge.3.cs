@@ -580,7 +580,7 @@ internal static partial class UnityBridge
         }
 
         var single = GetComponent(go, systemTypeObj);
-        if (!IsAlive(single)) return Array.Empty<nint>();
+        if (!IsAlive(single) || (!includeInactive && !IsActiveInHierarchy(go))) return Array.Empty<nint>();
         return new[] { single };
     }
 

@@ -434,10 +434,15 @@ internal static partial class UnityBridge
         string n = CleanPrefabName(name);
         // Suffixes are removed one after another in this list order, so "x_mesh_LOD0" gives
         // "x_mesh" after the first step and then "x". A name that is exactly equal to a suffix is
-        // kept as it is.
+        // kept as it is. Once a LOD or part suffix is cut, a trailing _1 or _2 belongs to the
+        // model number and stays, so "cast_ame_9_5_1_LOD0" gives "cast_ame_9_5_1".
+        bool partCut = false;
         foreach (string suf in new[] { "_LOD0", "_LOD1", "_LOD2", "_LOD3", "_lod0", "_lod1", "_lod2", "_mesh", "_Mesh", "_geo", "_Geo", "_body", "_Body", "_spool", "_Spool", "_rotor", "_Rotor", "_handle", "_Handle", "_1", "_2" }) {
-            if (n.EndsWith(suf, StringComparison.OrdinalIgnoreCase) && n.Length > suf.Length)
+            if (partCut && suf.Length == 2) break;
+            if (n.EndsWith(suf, StringComparison.OrdinalIgnoreCase) && n.Length > suf.Length) {
                 n = n[..^suf.Length];
+                partCut = suf.Length > 2;
+            }
         }
         return n.Trim();
     }

@@ -125,9 +125,9 @@ internal static partial class UnityBridge
     /// </summary>
     public static nint FindPlacedGroundRodRoot(Vector3 nearPos, nint localRodSocketTr, out string rootName)
     {
-        // Up to three candidates come back ordered by X, not by distance, so the nearest one is
-        // picked here.
-        var roots = FindAllPlacedGroundRodRoots(nearPos, localRodSocketTr, nint.Zero, 3);
+        // All candidates come back ordered by X, not by distance, so the nearest one is picked
+        // here.
+        var roots = FindAllPlacedGroundRodRoots(nearPos, localRodSocketTr, nint.Zero, int.MaxValue);
         if (roots.Count == 0) { rootName = ""; return nint.Zero; }
         int best = 0;
         float bd = Vector3.Distance(GetPosition(roots[0].Root), nearPos);

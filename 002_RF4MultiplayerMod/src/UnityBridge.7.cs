@@ -329,6 +329,7 @@ internal static partial class UnityBridge
 
         string texName = GetObjectName(tex);
         IntPtr prevRT = IntPtr.Zero;
+        bool prevRTCaptured = false;
         IntPtr tmpRT = IntPtr.Zero;
         IntPtr* argsRT = stackalloc IntPtr[1];
 
@@ -369,8 +370,9 @@ internal static partial class UnityBridge
             if (!IsAlive(_sampleTex2D)) return false;
 
             // The active render target is captured before switching, and the finally block
-            // restores it and releases the temporary target on every exit path.
+            // restores it once captured and releases the temporary target on every exit path.
             prevRT = Il2CppApi.Invoke(_rtGetActive, IntPtr.Zero, null, "RT.get_active");
+            prevRTCaptured = true;
             args2[0] = tex;
             args2[1] = tmpRT;
             Il2CppApi.Invoke(_graphicsBlit2, IntPtr.Zero, args2, "Graphics.Blit");
@@ -462,8 +464,11 @@ internal static partial class UnityBridge
         catch { return false; }
         finally
         {
-            argsRT[0] = prevRT;
-            Il2CppApi.Invoke(_rtSetActive, IntPtr.Zero, argsRT, "RT.set_active(prev)");
+            if (prevRTCaptured)
+            {
+                argsRT[0] = prevRT;
+                Il2CppApi.Invoke(_rtSetActive, IntPtr.Zero, argsRT, "RT.set_active(prev)");
+            }
             if (IsAlive(tmpRT))
             {
                 argsRT[0] = tmpRT;

@@ -102,7 +102,7 @@ internal static partial class UnityBridge
         // Name Hint Analysis (Override if neutral)
         if (sat < 0.06f && lum > 0.80f && !string.IsNullOrEmpty(nameHint)) {
             if (nameHint.Contains("green") || nameHint.Contains("moss") || nameHint.Contains("olive") ||
-                nameHint.Contains("camo") || nameHint.Contains("khaki") || nameHint.Contains("_grn") || nameHint.Contains("_gr")) {
+                nameHint.Contains("camo") || nameHint.Contains("khaki") || nameHint.Contains("_grn") || (nameHint.Contains("_gr") && !nameHint.Contains("_grey") && !nameHint.Contains("_gray"))) {
                 r = 0.26f; g = 0.56f; b = 0.28f; // Classic pine green
             }
             else if (nameHint.Contains("yellow") || nameHint.Contains("chart") || nameHint.Contains("neon") ||

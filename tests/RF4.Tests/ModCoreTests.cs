@@ -1,3 +1,4 @@
+using System.Reflection;
 using RF4LocalLauncher;
 using RF4MultiplayerMod;
 using Xunit;
@@ -63,6 +64,21 @@ namespace RF4.Tests
             Assert.Equal(4, mesh.UVs.Length);
             Assert.Equal(6, mesh.Triangles.Length);
             Assert.Null(ObjMeshLoader.Load(path + ".missing"));
+        }
+
+        [Fact]
+        public void RodNames_MatchTheirIndexedPrefabThroughLodAndPartSuffixes()
+        {
+            // The rod index as EnsureRodAndReelIndex fills it from the game's rod bundles.
+            var index = (Dictionary<string, (string, string)>)typeof(UnityBridge)
+                .GetField("_rodIndex", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+            index["cast_ame_9_5_1"] = ("rods", "assets/rods/cast_ame_9_5_1.prefab");
+            index["feeder_x"] = ("rods", "assets/rods/feeder_x.prefab");
+
+            Assert.True(UnityBridge.TryMatchKnownRodName("cast_ame_9_5_1_LOD0(Clone)", out string key));
+            Assert.Equal("cast_ame_9_5_1", key);
+            Assert.True(UnityBridge.TryMatchKnownRodName("feeder_x_1", out key));
+            Assert.Equal("feeder_x", key);
         }
 
         [Fact]
