@@ -283,7 +283,7 @@ namespace RF4LocalLauncher
             }
         }
 
-        private static void ExtractZipStream(Stream resStream, string gameDir)
+        private static void ExtractZipStream(Stream zipStream, string gameDir)
         {
             string gameDirFull = Path.GetFullPath(gameDir);
             if (!gameDirFull.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
@@ -291,7 +291,7 @@ namespace RF4LocalLauncher
                 gameDirFull += Path.DirectorySeparatorChar;
             }
 
-            using (ZipArchive zip = new ZipArchive(resStream, ZipArchiveMode.Read))
+            using (ZipArchive zip = new ZipArchive(zipStream, ZipArchiveMode.Read))
             {
                 for (int i = 0; i < zip.Entries.Count; i++)
                 {
@@ -375,7 +375,7 @@ namespace RF4LocalLauncher
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("# Автоматически настроено лаунчером RF4_Launcher v29");
             sb.AppendLine("server_host=" + host);
-            sb.AppendLine("server_port=" + 9342);
+            sb.AppendLine("server_port=" + BuildDefaults.MpSyncPort);
             sb.AppendLine("player_name=" + name);
             sb.AppendLine("enabled=" + (enabled ? "true" : "false"));
             sb.AppendLine("show_nameplates=true");

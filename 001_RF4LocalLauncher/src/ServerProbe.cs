@@ -44,20 +44,20 @@ namespace RF4LocalLauncher
 
             // Both ports are probed concurrently, so the total wait is about one timeoutMs rather
             // than two.
-            Task<int> loginTask = ProbeTcpAsync(resolvedIp, 443, timeoutMs);
-            Task<int> realtimeTask = ProbeTcpAsync(resolvedIp, 9341, timeoutMs);
+            Task<int> loginTask = ProbeTcpAsync(resolvedIp, BuildDefaults.LoginPort, timeoutMs);
+            Task<int> realtimeTask = ProbeTcpAsync(resolvedIp, BuildDefaults.RealtimePort, timeoutMs);
 
             await Task.WhenAll(loginTask, realtimeTask).ConfigureAwait(false);
 
-            int loginPort = loginTask.Result;
-            int realtimePort = realtimeTask.Result;
+            int loginMs = loginTask.Result;
+            int realtimeMs = realtimeTask.Result;
 
             var res = new ProbeResult
             {
                 ResolvedIP = resolvedIp,
-                LoginPortOpen = loginPort >= 0,
-                RealtimePortOpen = realtimePort >= 0,
-                LatencyMs = loginPort >= 0 ? loginPort : realtimePort
+                LoginPortOpen = loginMs >= 0,
+                RealtimePortOpen = realtimeMs >= 0,
+                LatencyMs = loginMs >= 0 ? loginMs : realtimeMs
             };
 
             if (res.LoginPortOpen && res.RealtimePortOpen)
@@ -67,11 +67,11 @@ namespace RF4LocalLauncher
             }
             else if (res.LoginPortOpen)
             {
-                res.Summary = "Порт " + 9341 + " закрыт";
+                res.Summary = "Порт " + BuildDefaults.RealtimePort + " закрыт";
             }
             else if (res.RealtimePortOpen)
             {
-                res.Summary = "Порт " + 443 + " закрыт";
+                res.Summary = "Порт " + BuildDefaults.LoginPort + " закрыт";
             }
             else
             {
