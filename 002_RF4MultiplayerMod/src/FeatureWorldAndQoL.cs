@@ -639,12 +639,12 @@ namespace RF4MultiplayerMod
         /// </summary>
         public static void AcceptBoatRequest(string playerId)
         {
-            var reqTuple = _pendingBoatRequests.FirstOrDefault(r => r.Item1 == playerId);
-            string playerName = string.IsNullOrEmpty(reqTuple.Item2) ? playerId : reqTuple.Item2;
+            var reqTuple = _pendingBoatRequests.FirstOrDefault(r => r.Id == playerId);
+            string playerName = string.IsNullOrEmpty(reqTuple.Name) ? playerId : reqTuple.Name;
 
             _allowedPassengerIds.Add(playerId);
             _rejectedUntil.Remove(playerId);
-            _pendingBoatRequests.RemoveAll(r => r.Item1 == playerId);
+            _pendingBoatRequests.RemoveAll(r => r.Id == playerId);
             _notifiedRequestIds.Remove(playerId);
             FeatureOverlayUI.ShowToast("Вы впустили игрока " + playerName + " на борт!", 4);
             ModLog.Info($"[BoatControl] Accepted request from '{playerName}' ({playerId})");
@@ -656,14 +656,14 @@ namespace RF4MultiplayerMod
         /// </summary>
         public static void RejectBoatRequest(string playerId)
         {
-            var reqTuple = _pendingBoatRequests.FirstOrDefault(r => r.Item1 == playerId);
-            string playerName = string.IsNullOrEmpty(reqTuple.Item2) ? playerId : reqTuple.Item2;
+            var reqTuple = _pendingBoatRequests.FirstOrDefault(r => r.Id == playerId);
+            string playerName = string.IsNullOrEmpty(reqTuple.Name) ? playerId : reqTuple.Name;
 
             _allowedPassengerIds.Remove(playerId);
             _rejectedUntil[playerId] = _lastFrameNow + 15f;
             _activeKickId = playerId;
             _activeKickUntil = _lastFrameNow + 3f;
-            _pendingBoatRequests.RemoveAll(r => r.Item1 == playerId);
+            _pendingBoatRequests.RemoveAll(r => r.Id == playerId);
             _notifiedRequestIds.Remove(playerId);
             FeatureOverlayUI.ShowToast("Запрос игрока " + playerName + " отклонён", 4);
             ModLog.Info($"[BoatControl] Rejected request from '{playerName}' ({playerId})");
@@ -672,14 +672,14 @@ namespace RF4MultiplayerMod
         public static bool AcceptFirstPendingBoatRequest()
         {
             if (_pendingBoatRequests.Count == 0) return false;
-            AcceptBoatRequest(_pendingBoatRequests[0].Item1);
+            AcceptBoatRequest(_pendingBoatRequests[0].Id);
             return true;
         }
 
         public static bool RejectFirstPendingBoatRequest()
         {
             if (_pendingBoatRequests.Count == 0) return false;
-            RejectBoatRequest(_pendingBoatRequests[0].Item1);
+            RejectBoatRequest(_pendingBoatRequests[0].Id);
             return true;
         }
 
@@ -729,7 +729,7 @@ namespace RF4MultiplayerMod
                 bool drivingAtvLive = ModMain.TryGetLiveRemoteVehiclePose(p.Id, true, out Vector3 atvPos, out _, out _);
                 // ATV detection is checked first: a player who matches both tests counts as ATV.
                 bool isAtvPassenger = p.InAtv || p.BoatPose == 2 || drivingAtvLive;
-                bool drivingBoatLive = (p.AnimBools & (1 << 9)) != 0 || p.BoatPose > 0;
+                bool drivingBoatLive = (p.AnimBools & AnimBit.Boat) != 0 || p.BoatPose > 0;
                 if (!isAtvPassenger && !drivingBoatLive && !drivingAtvLive) continue;
 
                 Vector3 driverPos = (isAtvPassenger && drivingAtvLive) ? atvPos : new Vector3(p.X, p.Y, p.Z);
@@ -907,7 +907,7 @@ namespace RF4MultiplayerMod
                         {
                             bool driverIsAtv = driverPkt.InAtv || driverPkt.BoatPose == 2;
                             bool isDriving = driverIsAtv ||
-                                             ((driverPkt.AnimBools & (1 << 9)) != 0) ||
+                                             ((driverPkt.AnimBools & AnimBit.Boat) != 0) ||
                                              driverPkt.BoatPose > 0;
                             if (isDriving)
                             {
@@ -928,7 +928,7 @@ namespace RF4MultiplayerMod
                 {
                     bool driverIsAtv = p.InAtv || p.BoatPose == 2;
                     bool isDriving = driverIsAtv ||
-                                     ((p.AnimBools & (1 << 9)) != 0) ||
+                                     ((p.AnimBools & AnimBit.Boat) != 0) ||
                                      p.BoatPose > 0;
                     if (!isDriving) continue;
                     if (!string.IsNullOrEmpty(p.BoatDriverId)) continue;
@@ -1278,7 +1278,7 @@ namespace RF4MultiplayerMod
             bool driverStillDrivingAtv = _ridingIsAtv && driverPkt != null && ModMain.HasRemoteVisibleAtv(_ridingDriverId);
             bool driverIsDriving = driverPkt != null && (_ridingIsAtv
                 ? (driverPkt.InAtv || driverPkt.BoatPose == 2 || driverStillDrivingAtv)
-                : (!driverPkt.InAtv && driverPkt.BoatPose != 2 && ((driverPkt.AnimBools & (1 << 9)) != 0 || driverPkt.BoatPose > 0)));
+                : (!driverPkt.InAtv && driverPkt.BoatPose != 2 && ((driverPkt.AnimBools & AnimBit.Boat) != 0 || driverPkt.BoatPose > 0)));
 
             // The passenger is held at the last pose for 2 s before acting, so a short gap in the
             // driver's packets does not throw them off.
@@ -1470,7 +1470,7 @@ namespace RF4MultiplayerMod
             // Bit 9 is cleared and BoatPose is zeroed so that the boat-driving tests on other
             // clients never match this passenger. Those tests are bit 9 of AnimBools or BoatPose >
             // 0.
-            localPkt.AnimBools &= ~(1 << 9);
+            localPkt.AnimBools &= ~AnimBit.Boat;
             localPkt.BoatPose = 0;
             localPkt.InAtv = isAtv;
             localPkt.PassengerSeated = _passengerSeated || isAtv;
@@ -1484,8 +1484,8 @@ namespace RF4MultiplayerMod
             localPkt.X = pos.x;
             localPkt.Y = pos.y;
             localPkt.Z = pos.z;
-            // The heading travels in ThrowSpeedMult. Line 1112 reads it back on the receiving
-            // side.
+            // The heading travels in ThrowSpeedMult. UpdateBoatPassenger reads it back on the
+            // receiving side.
             localPkt.ThrowSpeedMult = headingDeg;
         }
 
@@ -1851,25 +1851,25 @@ namespace RF4MultiplayerMod
 
                     if (!usedRealModel)
                     {
-                        nint sphere = UnityBridge.CreatePrimitive(PrimitiveCylinder);
+                        nint cylinder = UnityBridge.CreatePrimitive(PrimitiveCylinder);
+                        if (UnityBridge.IsAlive(cylinder))
+                        {
+                            UnityBridge.RemoveCollider(cylinder);
+                            nint cylTr = UnityBridge.GetTransformFromGameObject(cylinder);
+                            UnityBridge.SetParent(cylTr, rootTr, false);
+                            UnityBridge.SetLocalPosition(cylTr, new Vector3(0f, 0.14f, 0f));
+                            UnityBridge.SetLocalScale(cylTr, new Vector3(0.32f, 0.16f, 0.32f));
+                            UnityBridge.SetRendererUnlitColor(cylinder, new Color(0.76f, 0.18f, 0.16f, 1f));
+                        }
+                        nint sphere = UnityBridge.CreatePrimitive(PrimitiveSphere);
                         if (UnityBridge.IsAlive(sphere))
                         {
                             UnityBridge.RemoveCollider(sphere);
-                            nint sTr = UnityBridge.GetTransformFromGameObject(sphere);
-                            UnityBridge.SetParent(sTr, rootTr, false);
-                            UnityBridge.SetLocalPosition(sTr, new Vector3(0f, 0.14f, 0f));
-                            UnityBridge.SetLocalScale(sTr, new Vector3(0.32f, 0.16f, 0.32f));
-                            UnityBridge.SetRendererUnlitColor(sphere, new Color(0.76f, 0.18f, 0.16f, 1f));
-                        }
-                        nint cube = UnityBridge.CreatePrimitive(PrimitiveSphere);
-                        if (UnityBridge.IsAlive(cube))
-                        {
-                            UnityBridge.RemoveCollider(cube);
-                            nint cTr = UnityBridge.GetTransformFromGameObject(cube);
-                            UnityBridge.SetParent(cTr, rootTr, false);
-                            UnityBridge.SetLocalPosition(cTr, new Vector3(0f, 0.56f, 0f));
-                            UnityBridge.SetLocalScale(cTr, new Vector3(0.11f, 0.11f, 0.11f));
-                            UnityBridge.SetRendererUnlitColor(cube, new Color(1f, 0.30f, 0.20f, 1f));
+                            nint sphereTr = UnityBridge.GetTransformFromGameObject(sphere);
+                            UnityBridge.SetParent(sphereTr, rootTr, false);
+                            UnityBridge.SetLocalPosition(sphereTr, new Vector3(0f, 0.56f, 0f));
+                            UnityBridge.SetLocalScale(sphereTr, new Vector3(0.11f, 0.11f, 0.11f));
+                            UnityBridge.SetRendererUnlitColor(sphere, new Color(1f, 0.30f, 0.20f, 1f));
                         }
                     }
 

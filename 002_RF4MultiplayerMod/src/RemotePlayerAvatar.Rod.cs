@@ -449,9 +449,9 @@ namespace RF4MultiplayerMod
             bool lureRod = RigAndRodSync.IsLureRodStyle(rodStyle);
             var sizeClass = ClassifyBaitSizeClass(baitKey, lureRod, rodStyle, lureRod ? 5 : -1);
             bool wormClass = sizeClass == UnityBridge.BaitSizeClass.LongWorm || sizeClass == UnityBridge.BaitSizeClass.Bloodworm;
-            if ((int)sizeClass != _appliedBaitStyle || !string.Equals(baitKey, _loadedBaitKey, StringComparison.OrdinalIgnoreCase))
+            if ((int)sizeClass != _appliedBaitSizeClass || !string.Equals(baitKey, _loadedBaitKey, StringComparison.OrdinalIgnoreCase))
             {
-                _appliedBaitStyle = (int)sizeClass;
+                _appliedBaitSizeClass = (int)sizeClass;
                 _loadedBaitKey = baitKey;
                 if (UnityBridge.IsAlive(_realBaitGo)) UnityBridge.Destroy(_realBaitGo);
                 _realBaitGo = IntPtr.Zero;

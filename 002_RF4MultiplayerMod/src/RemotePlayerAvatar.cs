@@ -100,11 +100,11 @@ namespace RF4MultiplayerMod
         private Vector3 _lastRodTipWorld;
         private bool _hasRodCurve;
         private bool _rodCurveInit;
-        private readonly Vector3[] _curRodRelPts = new Vector3[11];
-        private readonly Vector3[] _tgtRodRelPts = new Vector3[11];
+        private readonly Vector3[] _curRodRelPts = new Vector3[RigAndRodSync.RodPointCount];
+        private readonly Vector3[] _tgtRodRelPts = new Vector3[RigAndRodSync.RodPointCount];
 
-        private readonly Vector3[] _curLinePts = new Vector3[7];
-        private readonly Vector3[] _tgtLinePts = new Vector3[7];
+        private readonly Vector3[] _curLinePts = new Vector3[RigAndRodSync.LinePointCount];
+        private readonly Vector3[] _tgtLinePts = new Vector3[RigAndRodSync.LinePointCount];
         private bool _hasLinePts;
         private bool _linePtsInit;
         private bool _lineShown;
@@ -128,7 +128,7 @@ namespace RF4MultiplayerMod
         private string _loadedBobberKey = "";
         private string _loadedBaitKey = "";
         private string _appliedLineHex = "";
-        private int _appliedBaitStyle = -1;
+        private int _appliedBaitSizeClass = -1;
         private float _lastFishScale;
         private bool _ringsShown;
         private nint _lineLr;
@@ -491,11 +491,11 @@ namespace RF4MultiplayerMod
             _rodContainerGo = UnityBridge.CreateGameObject("RF4MP_BendingRod_" + Id);
             var containerTr = UnityBridge.GetTransformFromGameObject(_rodContainerGo);
 
-            _rodRearGripGo = CreateStandalonePart(containerTr, 2, new Color(0.58f, 0.43f, 0.25f, 1f));
+            _rodRearGripGo = CreateStandalonePart(containerTr, UnityBridge.PrimitiveCylinder, new Color(0.58f, 0.43f, 0.25f, 1f));
             _rodRearGripTr = UnityBridge.GetTransformFromGameObject(_rodRearGripGo);
-            _rodForeGripGo = CreateStandalonePart(containerTr, 2, new Color(0.58f, 0.43f, 0.25f, 1f));
+            _rodForeGripGo = CreateStandalonePart(containerTr, UnityBridge.PrimitiveCylinder, new Color(0.58f, 0.43f, 0.25f, 1f));
             _rodForeGripTr = UnityBridge.GetTransformFromGameObject(_rodForeGripGo);
-            _rodFerruleGo = CreateStandalonePart(containerTr, 2, new Color(0.75f, 0.78f, 0.82f, 1f));
+            _rodFerruleGo = CreateStandalonePart(containerTr, UnityBridge.PrimitiveCylinder, new Color(0.75f, 0.78f, 0.82f, 1f));
             _rodFerruleTr = UnityBridge.GetTransformFromGameObject(_rodFerruleGo);
 
             _rodReelGo = UnityBridge.CreateGameObject("RF4MP_Reel");
@@ -506,35 +506,35 @@ namespace RF4MultiplayerMod
             var fallbackReelTr = UnityBridge.GetTransformFromGameObject(_fallbackReelPartsGo);
             UnityBridge.SetParent(fallbackReelTr, _rodReelTr, false);
 
-            var reelFootTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(fallbackReelTr, 3, new Color(0.22f, 0.24f, 0.28f, 1f)));
+            var reelFootTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(fallbackReelTr, UnityBridge.PrimitiveCube, new Color(0.22f, 0.24f, 0.28f, 1f)));
             UnityBridge.SetLocalPosition(reelFootTr, new Vector3(0f, 0f, -0.008f));
             UnityBridge.SetLocalScale(reelFootTr, new Vector3(0.014f, 0.065f, 0.01f));
 
-            var reelStemTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(fallbackReelTr, 3, new Color(0.45f, 0.48f, 0.54f, 1f)));
+            var reelStemTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(fallbackReelTr, UnityBridge.PrimitiveCube, new Color(0.45f, 0.48f, 0.54f, 1f)));
             UnityBridge.SetLocalPosition(reelStemTr, new Vector3(0f, -0.008f, -0.032f));
             UnityBridge.SetLocalRotation(reelStemTr, Quaternion.Euler(-22f, 0f, 0f));
             UnityBridge.SetLocalScale(reelStemTr, new Vector3(0.01f, 0.018f, 0.052f));
 
-            var reelBodyTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(fallbackReelTr, 0, new Color(0.16f, 0.18f, 0.22f, 1f)));
+            var reelBodyTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(fallbackReelTr, UnityBridge.PrimitiveSphere, new Color(0.16f, 0.18f, 0.22f, 1f)));
             UnityBridge.SetLocalPosition(reelBodyTr, new Vector3(0f, -0.012f, -0.062f));
             UnityBridge.SetLocalScale(reelBodyTr, new Vector3(0.036f, 0.052f, 0.044f));
 
-            var reelSpoolTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(fallbackReelTr, 2, new Color(0.76f, 0.64f, 0.28f, 1f)));
+            var reelSpoolTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(fallbackReelTr, UnityBridge.PrimitiveCylinder, new Color(0.76f, 0.64f, 0.28f, 1f)));
             UnityBridge.SetLocalPosition(reelSpoolTr, new Vector3(0f, 0.022f, -0.062f));
             UnityBridge.SetLocalScale(reelSpoolTr, new Vector3(0.042f, 0.024f, 0.042f));
 
-            var reelHandleTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(fallbackReelTr, 3, new Color(0.68f, 0.72f, 0.76f, 1f)));
+            var reelHandleTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(fallbackReelTr, UnityBridge.PrimitiveCube, new Color(0.68f, 0.72f, 0.76f, 1f)));
             UnityBridge.SetLocalPosition(reelHandleTr, new Vector3(-0.032f, -0.01f, -0.062f));
             UnityBridge.SetLocalScale(reelHandleTr, new Vector3(0.045f, 0.007f, 0.007f));
 
             for (int i = 0; i < _rodSegGos.Length; i++)
             {
-                _rodSegGos[i] = CreateStandalonePart(containerTr, 2, RodBlankPalette[0]);
+                _rodSegGos[i] = CreateStandalonePart(containerTr, UnityBridge.PrimitiveCylinder, RodBlankPalette[0]);
                 _rodSegTrs[i] = UnityBridge.GetTransformFromGameObject(_rodSegGos[i]);
             }
             for (int i = 0; i < _guideRingGos.Length; i++)
             {
-                _guideRingGos[i] = CreateStandalonePart(containerTr, 2, new Color(0.28f, 0.3f, 0.34f, 1f));
+                _guideRingGos[i] = CreateStandalonePart(containerTr, UnityBridge.PrimitiveCylinder, new Color(0.28f, 0.3f, 0.34f, 1f));
                 _guideRingTrs[i] = UnityBridge.GetTransformFromGameObject(_guideRingGos[i]);
                 UnityBridge.SetActive(_guideRingGos[i], false);
             }
@@ -559,19 +559,19 @@ namespace RF4MultiplayerMod
             var fallbackBobberTr = UnityBridge.GetTransformFromGameObject(_fallbackBobberGo);
             UnityBridge.SetParent(fallbackBobberTr, _bobberTr, false);
 
-            var bobberBodyGo = CreateStandalonePart(fallbackBobberTr, 0, new Color(0.98f, 0.98f, 0.98f, 1f));
+            var bobberBodyGo = CreateStandalonePart(fallbackBobberTr, UnityBridge.PrimitiveSphere, new Color(0.98f, 0.98f, 0.98f, 1f));
             UnityBridge.SetRendererUnlitColor(bobberBodyGo, new Color(0.96f, 0.96f, 0.96f, 1f));
             var bobberBodyTr = UnityBridge.GetTransformFromGameObject(bobberBodyGo);
             UnityBridge.SetLocalPosition(bobberBodyTr, new Vector3(0f, 0.02f, 0f));
             UnityBridge.SetLocalScale(bobberBodyTr, new Vector3(0.038f, 0.082f, 0.038f));
 
-            var bobberBandGo = CreateStandalonePart(fallbackBobberTr, 2, new Color(0.08f, 0.08f, 0.1f, 1f));
+            var bobberBandGo = CreateStandalonePart(fallbackBobberTr, UnityBridge.PrimitiveCylinder, new Color(0.08f, 0.08f, 0.1f, 1f));
             UnityBridge.SetRendererUnlitColor(bobberBandGo, new Color(0.08f, 0.08f, 0.1f, 1f));
             var bobberBandTr = UnityBridge.GetTransformFromGameObject(bobberBandGo);
             UnityBridge.SetLocalPosition(bobberBandTr, new Vector3(0f, 0.062f, 0f));
             UnityBridge.SetLocalScale(bobberBandTr, new Vector3(0.026f, 0.016f, 0.026f));
 
-            var bobberTipGo = CreateStandalonePart(fallbackBobberTr, 2, new Color(1f, 0.22f, 0.06f, 1f));
+            var bobberTipGo = CreateStandalonePart(fallbackBobberTr, UnityBridge.PrimitiveCylinder, new Color(1f, 0.22f, 0.06f, 1f));
             UnityBridge.SetRendererUnlitColor(bobberTipGo, new Color(1f, 0.24f, 0.05f, 1f));
             var bobberTipTr = UnityBridge.GetTransformFromGameObject(bobberTipGo);
             UnityBridge.SetLocalPosition(bobberTipTr, new Vector3(0f, 0.135f, 0f));
@@ -581,7 +581,7 @@ namespace RF4MultiplayerMod
             // Hook, sinker and bait
             _hookGo = UnityBridge.CreateGameObject("RF4MP_Hook_" + Id);
             _hookTr = UnityBridge.GetTransformFromGameObject(_hookGo);
-            _sinkerGo = CreateStandalonePart(_hookTr, 0, new Color(0.22f, 0.25f, 0.3f, 1f));
+            _sinkerGo = CreateStandalonePart(_hookTr, UnityBridge.PrimitiveSphere, new Color(0.22f, 0.25f, 0.3f, 1f));
             var sinkerTr = UnityBridge.GetTransformFromGameObject(_sinkerGo);
             UnityBridge.SetLocalPosition(sinkerTr, new Vector3(0f, 0.048f, 0f));
             UnityBridge.SetLocalScale(sinkerTr, new Vector3(0.005f, 0.006f, 0.005f));
@@ -601,14 +601,14 @@ namespace RF4MultiplayerMod
                 UnityBridge.SetActive(_wormGroupGo, false);
             }
 
-            _pelletGo = CreateStandalonePart(_hookTr, 0, new Color(0.92f, 0.84f, 0.52f, 1f));
+            _pelletGo = CreateStandalonePart(_hookTr, UnityBridge.PrimitiveSphere, new Color(0.92f, 0.84f, 0.52f, 1f));
             var pelletTr = UnityBridge.GetTransformFromGameObject(_pelletGo);
             UnityBridge.SetLocalPosition(pelletTr, new Vector3(0f, -0.006f, 0f));
             UnityBridge.SetLocalScale(pelletTr, new Vector3(0.0085f, 0.0085f, 0.0085f));
             UnityBridge.SetActive(_pelletGo, false);
-            // -2 never matches a real bait style, so the first update always applies the bait
+            // -2 never matches a real bait size class, so the first update always applies the bait
             // visuals.
-            _appliedBaitStyle = -2;
+            _appliedBaitSizeClass = -2;
             UnityBridge.SetActive(_hookGo, false);
 
             _lineShown = false;
@@ -624,11 +624,11 @@ namespace RF4MultiplayerMod
             if (!UnityBridge.IsAlive(_headlampGo)) return;
             _headlampTr = UnityBridge.GetTransformFromGameObject(_headlampGo);
 
-            var housingTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_headlampTr, 3, new Color(0.14f, 0.15f, 0.18f, 1f)));
+            var housingTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_headlampTr, UnityBridge.PrimitiveCube, new Color(0.14f, 0.15f, 0.18f, 1f)));
             UnityBridge.SetLocalPosition(housingTr, new Vector3(0f, 0f, -0.008f));
             UnityBridge.SetLocalScale(housingTr, new Vector3(0.044f, 0.026f, 0.022f));
 
-            var lensGo = CreateStandalonePart(_headlampTr, 0, new Color(1f, 0.98f, 0.88f, 1f));
+            var lensGo = CreateStandalonePart(_headlampTr, UnityBridge.PrimitiveSphere, new Color(1f, 0.98f, 0.88f, 1f));
             UnityBridge.SetRendererUnlitColor(lensGo, new Color(1f, 0.98f, 0.88f, 1f));
             var lensTr = UnityBridge.GetTransformFromGameObject(lensGo);
             UnityBridge.SetLocalPosition(lensTr, new Vector3(0f, 0f, 0.006f));
@@ -651,37 +651,37 @@ namespace RF4MultiplayerMod
             var finColor = new Color(0.36f, 0.38f, 0.3f, 1f);
             var eyeColor = new Color(0.06f, 0.06f, 0.06f, 1f);
 
-            var bodyTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, 0, flankColor));
+            var bodyTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, UnityBridge.PrimitiveSphere, flankColor));
             UnityBridge.SetLocalPosition(bodyTr, new Vector3(0f, 0f, -0.24f));
             UnityBridge.SetLocalScale(bodyTr, new Vector3(0.1f, 0.2f, 0.58f));
 
-            var bellyTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, 0, bellyColor));
+            var bellyTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, UnityBridge.PrimitiveSphere, bellyColor));
             UnityBridge.SetLocalPosition(bellyTr, new Vector3(0f, -0.045f, -0.23f));
             UnityBridge.SetLocalScale(bellyTr, new Vector3(0.088f, 0.11f, 0.5f));
 
-            var backTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, 0, backColor));
+            var backTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, UnityBridge.PrimitiveSphere, backColor));
             UnityBridge.SetLocalPosition(backTr, new Vector3(0f, 0.055f, -0.24f));
             UnityBridge.SetLocalScale(backTr, new Vector3(0.085f, 0.11f, 0.5f));
 
-            var eyeLTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, 0, eyeColor));
+            var eyeLTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, UnityBridge.PrimitiveSphere, eyeColor));
             UnityBridge.SetLocalPosition(eyeLTr, new Vector3(-0.036f, 0.025f, -0.055f));
             UnityBridge.SetLocalScale(eyeLTr, new Vector3(0.018f, 0.018f, 0.018f));
 
-            var eyeRTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, 0, eyeColor));
+            var eyeRTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, UnityBridge.PrimitiveSphere, eyeColor));
             UnityBridge.SetLocalPosition(eyeRTr, new Vector3(0.036f, 0.025f, -0.055f));
             UnityBridge.SetLocalScale(eyeRTr, new Vector3(0.018f, 0.018f, 0.018f));
 
-            var dorsalTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, 3, finColor));
+            var dorsalTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, UnityBridge.PrimitiveCube, finColor));
             UnityBridge.SetLocalPosition(dorsalTr, new Vector3(0f, 0.125f, -0.26f));
             UnityBridge.SetLocalRotation(dorsalTr, Quaternion.Euler(-20f, 0f, 0f));
             UnityBridge.SetLocalScale(dorsalTr, new Vector3(0.01f, 0.075f, 0.2f));
 
-            var pectoralLTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, 3, finColor));
+            var pectoralLTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, UnityBridge.PrimitiveCube, finColor));
             UnityBridge.SetLocalPosition(pectoralLTr, new Vector3(-0.065f, -0.045f, -0.15f));
             UnityBridge.SetLocalRotation(pectoralLTr, Quaternion.Euler(10f, 28f, -25f));
             UnityBridge.SetLocalScale(pectoralLTr, new Vector3(0.08f, 0.01f, 0.055f));
 
-            var pectoralRTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, 3, finColor));
+            var pectoralRTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTr, UnityBridge.PrimitiveCube, finColor));
             UnityBridge.SetLocalPosition(pectoralRTr, new Vector3(0.065f, -0.045f, -0.15f));
             UnityBridge.SetLocalRotation(pectoralRTr, Quaternion.Euler(10f, -28f, 25f));
             UnityBridge.SetLocalScale(pectoralRTr, new Vector3(0.08f, 0.01f, 0.055f));
@@ -691,12 +691,12 @@ namespace RF4MultiplayerMod
             UnityBridge.SetParent(_fishTailTr, _fishTr, false);
             UnityBridge.SetLocalPosition(_fishTailTr, new Vector3(0f, 0f, -0.49f));
 
-            var tailUpperTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTailTr, 3, finColor));
+            var tailUpperTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTailTr, UnityBridge.PrimitiveCube, finColor));
             UnityBridge.SetLocalPosition(tailUpperTr, new Vector3(0f, 0.055f, -0.09f));
             UnityBridge.SetLocalRotation(tailUpperTr, Quaternion.Euler(30f, 0f, 0f));
             UnityBridge.SetLocalScale(tailUpperTr, new Vector3(0.01f, 0.055f, 0.16f));
 
-            var tailLowerTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTailTr, 3, finColor));
+            var tailLowerTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_fishTailTr, UnityBridge.PrimitiveCube, finColor));
             UnityBridge.SetLocalPosition(tailLowerTr, new Vector3(0f, -0.055f, -0.09f));
             UnityBridge.SetLocalRotation(tailLowerTr, Quaternion.Euler(-30f, 0f, 0f));
             UnityBridge.SetLocalScale(tailLowerTr, new Vector3(0.01f, 0.055f, 0.16f));
@@ -879,7 +879,7 @@ namespace RF4MultiplayerMod
             bool inAtv = pkt != null && !isPassenger && (pkt.InAtv || pkt.BoatPose == 2);
             // Bit 512 of AnimBools or any positive BoatPose counts as being in a boat, but only
             // once the ATV cases are ruled out.
-            bool inBoat = pkt != null && !isPassenger && !inAtv && ((pkt.AnimBools & 512) != 0 || pkt.BoatPose > 0);
+            bool inBoat = pkt != null && !isPassenger && !inAtv && ((pkt.AnimBools & AnimBit.Boat) != 0 || pkt.BoatPose > 0);
             IsDrivingAtv = inAtv;
 
             string boatKey = UnityBridge.NormalizeBoatName(pkt?.BoatKey ?? "");
@@ -1052,7 +1052,7 @@ namespace RF4MultiplayerMod
             // Reuses the value UpdateVehiclePreUpdate set this frame, so both passes agree on the
             // ATV state.
             bool inAtv = IsDrivingAtv;
-            bool inBoat = pkt != null && !isPassenger && !inAtv && ((pkt.AnimBools & 512) != 0 || pkt.BoatPose > 0);
+            bool inBoat = pkt != null && !isPassenger && !inAtv && ((pkt.AnimBools & AnimBit.Boat) != 0 || pkt.BoatPose > 0);
             // A passenger moving at 0.12 or more, not seated and not on the ATV, counts as walking
             // on deck and is animated as a walker.
             bool passengerWalking = isPassenger && pkt != null && !pkt.InAtv && !pkt.PassengerSeated && pkt.MoveSpeed >= 0.12f;
@@ -1245,7 +1245,7 @@ namespace RF4MultiplayerMod
                 // limit do not flicker the swing on and off.
                 float swingThreshold = _armSwingActive ? 0.14f : 0.28f;
                 bool walkSwing = !_rodShown && !holdingFishNoRod && (sprinting || moveSpeed > swingThreshold);
-                bool rodInLeftHand = pkt != null && (pkt.AnimBools & 524288) != 0;
+                bool rodInLeftHand = pkt != null && (pkt.AnimBools & AnimBit.RodInLeftHand) != 0;
                 // Rod-busy state comes from the bits in mask 300. When any is set, the arm holding
                 // the rod is not swung while sprinting.
                 bool rodBusy = pkt != null && (pkt.AnimBools & 300) != 0;
@@ -1316,7 +1316,7 @@ namespace RF4MultiplayerMod
                     // Phase grows by 2π·speed/stride, with speed held within [0.6, 6] and stride
                     // growing from 1.55 to 2.6 m with sprint. Example: walking at 1.2 m/s gives
                     // about 0.77 cycles per second.
-                    _armSwingPhase += 6.2831855f * Math.Clamp(moveSpeed, 0.6f, 6f) * dt / stride;
+                    _armSwingPhase += 2f * MathF.PI * Math.Clamp(moveSpeed, 0.6f, 6f) * dt / stride;
                     // 628.3 is 100·2π, so wrapping here leaves sin(phase) unchanged while keeping
                     // float precision.
                     if (_armSwingPhase > 628.31854f) _armSwingPhase -= 628.31854f;
@@ -1382,7 +1382,7 @@ namespace RF4MultiplayerMod
             // Headlamp
             _currentPitch = Quaternion.LerpAngle(_currentPitch, _targetPitch, 1f - MathF.Exp(-14f * dt));
             // Bit 65536 of AnimBools switches the headlamp.
-            bool headlampOn = pkt != null && (pkt.AnimBools & 65536) != 0;
+            bool headlampOn = pkt != null && (pkt.AnimBools & AnimBit.Flashlight) != 0;
             if (headlampOn != _headlampShown && UnityBridge.IsAlive(_headlampGo))
             {
                 _headlampShown = headlampOn;
@@ -1873,8 +1873,8 @@ namespace RF4MultiplayerMod
             if (UnityBridge.IsAlive(_realReelHandleTr) && MathF.Abs(_reelCrankAngle) > 0.01f)
             {
                 Quaternion handleRot = UnityBridge.GetRotation(_realReelHandleTr);
-                // The handle spins about the reel's local X axis and the rotor about Y (line
-                // 1645). Both are applied on top of the rest pose restored above.
+                // The handle spins about the reel's local X axis and the rotor about Y (below).
+                // Both are applied on top of the rest pose restored above.
                 UnityBridge.SetRotation(_realReelHandleTr, Quaternion.AngleAxis(_reelCrankAngle, axisX) * handleRot);
             }
             if (UnityBridge.IsAlive(_realReelRotorTr) && MathF.Abs(_reelRotorAngle) > 0.01f)
@@ -2037,7 +2037,7 @@ namespace RF4MultiplayerMod
                 if (!UnityBridge.IsAlive(slot.Stand.Go)) slot.Stand.Build($"RF4MP_ParkedRodStand_{Id}_{i}");
                 if (!UnityBridge.IsAlive(slot.FallbackGo))
                 {
-                    slot.FallbackGo = CreateStandalonePart(IntPtr.Zero, 2, RodBlankPalette[i % RodBlankPalette.Length]);
+                    slot.FallbackGo = CreateStandalonePart(IntPtr.Zero, UnityBridge.PrimitiveCylinder, RodBlankPalette[i % RodBlankPalette.Length]);
                     slot.FallbackTr = UnityBridge.GetTransformFromGameObject(slot.FallbackGo);
                     UnityBridge.SetActive(slot.FallbackGo, false);
                 }
@@ -2302,7 +2302,7 @@ namespace RF4MultiplayerMod
 
                 if (!UnityBridge.IsAlive(slot.FallbackGo))
                 {
-                    slot.FallbackGo = CreateStandalonePart(IntPtr.Zero, 2, RodBlankPalette[i % RodBlankPalette.Length]);
+                    slot.FallbackGo = CreateStandalonePart(IntPtr.Zero, UnityBridge.PrimitiveCylinder, RodBlankPalette[i % RodBlankPalette.Length]);
                     slot.FallbackTr = UnityBridge.GetTransformFromGameObject(slot.FallbackGo);
                     UnityBridge.SetActive(slot.FallbackGo, false);
                 }
@@ -2465,26 +2465,26 @@ namespace RF4MultiplayerMod
             var bodyColor = new Color(0.11f, 0.12f, 0.14f, 1f);
             var prongColor = new Color(0.28f, 0.3f, 0.34f, 1f);
 
-            var bodyTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_bitePodRootTr, 3, bodyColor));
+            var bodyTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_bitePodRootTr, UnityBridge.PrimitiveCube, bodyColor));
             UnityBridge.SetLocalPosition(bodyTr, new Vector3(0f, 0.022f, 0f));
             UnityBridge.SetLocalScale(bodyTr, new Vector3(0.028f, 0.038f, 0.016f));
 
-            var prongLTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_bitePodRootTr, 2, prongColor));
+            var prongLTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_bitePodRootTr, UnityBridge.PrimitiveCylinder, prongColor));
             UnityBridge.SetLocalPosition(prongLTr, new Vector3(-0.013f, 0.052f, 0f));
             UnityBridge.SetLocalScale(prongLTr, new Vector3(0.0045f, 0.016f, 0.0045f));
 
-            var prongRTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_bitePodRootTr, 2, prongColor));
+            var prongRTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(_bitePodRootTr, UnityBridge.PrimitiveCylinder, prongColor));
             UnityBridge.SetLocalPosition(prongRTr, new Vector3(0.013f, 0.052f, 0f));
             UnityBridge.SetLocalScale(prongRTr, new Vector3(0.0045f, 0.016f, 0.0045f));
 
-            _biteCyanLedGo = CreateStandalonePart(_bitePodRootTr, 0, new Color(0.1f, 0.95f, 1f, 1f));
+            _biteCyanLedGo = CreateStandalonePart(_bitePodRootTr, UnityBridge.PrimitiveSphere, new Color(0.1f, 0.95f, 1f, 1f));
             UnityBridge.SetRendererUnlitColor(_biteCyanLedGo, new Color(0.1f, 0.95f, 1f, 1f));
             var cyanTr = UnityBridge.GetTransformFromGameObject(_biteCyanLedGo);
             UnityBridge.SetLocalPosition(cyanTr, new Vector3(-0.006f, 0.03f, -0.009f));
             UnityBridge.SetLocalScale(cyanTr, new Vector3(0.0085f, 0.0085f, 0.0085f));
             UnityBridge.SetActive(_biteCyanLedGo, false);
 
-            _biteRedLedGo = CreateStandalonePart(_bitePodRootTr, 0, new Color(1f, 0.14f, 0.1f, 1f));
+            _biteRedLedGo = CreateStandalonePart(_bitePodRootTr, UnityBridge.PrimitiveSphere, new Color(1f, 0.14f, 0.1f, 1f));
             UnityBridge.SetRendererUnlitColor(_biteRedLedGo, new Color(1f, 0.14f, 0.1f, 1f));
             var redTr = UnityBridge.GetTransformFromGameObject(_biteRedLedGo);
             UnityBridge.SetLocalPosition(redTr, new Vector3(0.006f, 0.03f, -0.009f));
@@ -2580,7 +2580,7 @@ namespace RF4MultiplayerMod
             float blinkHz = strongBite ? 9.5f : 5f;
             // Blink: the LED is on while sin ≥ -0.1, slightly more than half of each cycle, at 5
             // Hz or 9.5 Hz for a strong bite. Cyan means a normal bite and red a strong one.
-            int colorMode = !(MathF.Sin(now * blinkHz * 3.1415927f * 2f) >= -0.1f) ? 0 : strongBite ? 2 : 1;
+            int colorMode = !(MathF.Sin(now * blinkHz * MathF.PI * 2f) >= -0.1f) ? 0 : strongBite ? 2 : 1;
             // Active state only changes when the colour mode changes.
             if (colorMode != _biteActiveColorMode)
             {
@@ -2716,7 +2716,7 @@ namespace RF4MultiplayerMod
         private void UpdateHeldKeepnetFish(float dt, float now, Vector3 renderPos, float moveSpeed, SyncPacket pkt)
         {
             // Bit 131072 marks a fish held in the hands. It needs no rod shown and a fish name.
-            bool holdingFish = pkt != null && !pkt.RodVisible && (pkt.AnimBools & 131072) != 0 && !string.IsNullOrEmpty(pkt.FishName);
+            bool holdingFish = pkt != null && !pkt.RodVisible && (pkt.AnimBools & AnimBit.HoldingFish) != 0 && !string.IsNullOrEmpty(pkt.FishName);
             if (!holdingFish)
             {
                 // After 0.85 s without the held-fish state the fish is hidden, but not while a rod
@@ -3020,11 +3020,11 @@ namespace RF4MultiplayerMod
                 var rootTr = UnityBridge.GetTransformFromGameObject(Go);
                 var poleColor = new Color(0.18f, 0.2f, 0.23f, 1f);
                 var accentColor = new Color(0.14f, 0.56f, 0.24f, 1f);
-                _frontPoleTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(rootTr, 2, poleColor));
-                _forkLTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(rootTr, 2, accentColor));
-                _forkRTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(rootTr, 2, accentColor));
-                _rearPoleTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(rootTr, 2, poleColor));
-                _rearCupTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(rootTr, 2, accentColor));
+                _frontPoleTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(rootTr, UnityBridge.PrimitiveCylinder, poleColor));
+                _forkLTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(rootTr, UnityBridge.PrimitiveCylinder, accentColor));
+                _forkRTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(rootTr, UnityBridge.PrimitiveCylinder, accentColor));
+                _rearPoleTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(rootTr, UnityBridge.PrimitiveCylinder, poleColor));
+                _rearCupTr = UnityBridge.GetTransformFromGameObject(CreateStandalonePart(rootTr, UnityBridge.PrimitiveCylinder, accentColor));
                 UnityBridge.SetActive(Go, false);
                 _shown = false;
             }
