@@ -552,9 +552,9 @@ namespace RF4MultiplayerMod
                 if (!IsAlive(rootGo)) continue;
                 // Each root is kept once, however many renderers lead to it.
                 if (!seenRoots.Add(rootGo)) continue;
-                nint rx = GetTransformFromGameObject(rootGo);
-                if (!IsAlive(rx)) continue;
-                Vector3 rp = GetPosition(rx);
+                nint rootTr = GetTransformFromGameObject(rootGo);
+                if (!IsAlive(rootTr)) continue;
+                Vector3 rp = GetPosition(rootTr);
                 // Roots more than 2.2 m above or 2.6 m below the water are rejected, and only when
                 // a water level is known.
                 if (hasWater && (rp.y > waterY + 2.2f || rp.y < waterY - 2.6f)) continue;
@@ -562,7 +562,7 @@ namespace RF4MultiplayerMod
                 if (rdx * rdx + rdz * rdz > maxDistSq) continue;
                 // A root needs a fisher_place, thruster or motor_place within four levels to count
                 // as a playable boat.
-                bool hasProp = IsAlive(FindChildRecursive(rx, "fisher_place", 4)) || IsAlive(FindChildRecursive(rx, "thruster", 4)) || IsAlive(FindChildRecursive(rx, "motor_place", 4));
+                bool hasProp = IsAlive(FindChildRecursive(rootTr, "fisher_place", 4)) || IsAlive(FindChildRecursive(rootTr, "thruster", 4)) || IsAlive(FindChildRecursive(rootTr, "motor_place", 4));
                 if (!hasProp) continue;
                 outBoats.Add(rootGo);
             }

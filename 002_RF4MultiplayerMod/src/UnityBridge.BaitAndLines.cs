@@ -120,10 +120,10 @@ internal static partial class UnityBridge
 
             if (!string.IsNullOrEmpty(cleanName))
             {
-                string groupId = _baitIndex.TryGetValue(cleanName, out var db) ? db.Item1 : "";
-                int tier = BaitCandidateTier(cleanName, groupId, rodPrefabHintsSpod);
+                string bundleFile = _baitIndex.TryGetValue(cleanName, out var entry) ? entry.Item1 : "";
+                int tier = BaitCandidateTier(cleanName, bundleFile, rodPrefabHintsSpod);
                 // Each key keeps the highest tier seen among its renderers.
-                if (!candidates.TryGetValue(cleanName, out int score) || tier > score)
+                if (!candidates.TryGetValue(cleanName, out int knownTier) || tier > knownTier)
                 {
                     candidates[cleanName] = tier;
                 }
@@ -317,9 +317,9 @@ internal static partial class UnityBridge
     public static unsafe bool TrySampleTextureColor(IntPtr tex, out Color sampledCol)
     {
         sampledCol = new Color(1f, 1f, 1f, 1f);
-        bool hasTemp3 = _rtGetTemporary3 != IntPtr.Zero || _rtGetTemporary2 != IntPtr.Zero;
+        bool hasGetTemporary = _rtGetTemporary3 != IntPtr.Zero || _rtGetTemporary2 != IntPtr.Zero;
         bool hasRead = _tex2DReadPixels4 != IntPtr.Zero || _tex2DReadPixels3 != IntPtr.Zero;
-        if (!IsAlive(tex) || !hasTemp3 || _rtReleaseTemporary == IntPtr.Zero || _rtGetActive == IntPtr.Zero || _rtSetActive == IntPtr.Zero || _graphicsBlit2 == IntPtr.Zero || _tex2DCtor2 == IntPtr.Zero || !hasRead || _tex2DGetPixel2 == IntPtr.Zero)
+        if (!IsAlive(tex) || !hasGetTemporary || _rtReleaseTemporary == IntPtr.Zero || _rtGetActive == IntPtr.Zero || _rtSetActive == IntPtr.Zero || _graphicsBlit2 == IntPtr.Zero || _tex2DCtor2 == IntPtr.Zero || !hasRead || _tex2DGetPixel2 == IntPtr.Zero)
             return false;
 
         long key = tex.ToInt64();
@@ -337,7 +337,7 @@ internal static partial class UnityBridge
         {
             int sw = 8;
             int sh = 8;
-            int hdr = 0;
+            int depthBuffer = 0;
             IntPtr* args3 = stackalloc IntPtr[3];
             IntPtr* args2 = stackalloc IntPtr[2];
             IntPtr* argsRead4 = stackalloc IntPtr[4];
@@ -345,7 +345,7 @@ internal static partial class UnityBridge
             {
                 args3[0] = (IntPtr)(&sw);
                 args3[1] = (IntPtr)(&sh);
-                args3[2] = (IntPtr)(&hdr);
+                args3[2] = (IntPtr)(&depthBuffer);
                 tmpRT = Il2CppApi.Invoke(_rtGetTemporary3, IntPtr.Zero, args3, "RT.GetTemporary(3)");
             }
             else
@@ -637,7 +637,7 @@ internal static partial class UnityBridge
         string matName = GetObjectName(mat);
         // Shader properties are logged only the first time a material name is seen.
         var logProps = !string.IsNullOrEmpty(matName) && _loggedLineMatShaders.Add(matName)
-            ? new List<string>(16) : (List<string>)null;
+            ? new List<string>(16) : null;
 
         if (_materialGetShader != IntPtr.Zero && _shaderGetPropertyCount != IntPtr.Zero &&
             _shaderGetPropertyName != IntPtr.Zero && _shaderGetPropertyType != IntPtr.Zero)
@@ -709,12 +709,12 @@ internal static partial class UnityBridge
                                 plow.Contains("ao") || plow.Contains("occ") ||
                                 tlow.Contains("norm") || tlow.Contains("bump") || tlow.Contains("_nrm") || tlow.Contains("_spec"))
                                 continue;
-                            if (TrySampleTextureColor(texPtr, out Color half))
+                            if (TrySampleTextureColor(texPtr, out Color texCol))
                             {
-                                float texMax = MathF.Max(half.r, MathF.Max(half.g, half.b));
-                                float texMin = MathF.Min(half.r, MathF.Min(half.g, half.b));
+                                float texMax = MathF.Max(texCol.r, MathF.Max(texCol.g, texCol.b));
+                                float texMin = MathF.Min(texCol.r, MathF.Min(texCol.g, texCol.b));
                                 float texChroma = texMax - texMin;
-                                float texLum = 0.299f * half.r + 0.587f * half.g + 0.114f * half.b;
+                                float texLum = 0.299f * texCol.r + 0.587f * texCol.g + 0.114f * texCol.b;
                                 // A sampled texture counts only if it is somewhat coloured (chroma
                                 // over 0.07) or not near-white (luminance under 0.72), so plain
                                 // white textures do not displace a tint.
@@ -723,7 +723,7 @@ internal static partial class UnityBridge
                                     float texScore = texChroma * 2.8f + (1f - texLum) * 0.4f;
                                     if (texScore > bestVividness)
                                     {
-                                        best = half;
+                                        best = texCol;
                                         bestVividness = texScore;
                                     }
                                 }

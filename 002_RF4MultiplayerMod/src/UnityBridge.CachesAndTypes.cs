@@ -134,9 +134,9 @@ internal static partial class UnityBridge
         /// <summary>
         /// Flags default to false so ordinary boats need not pass them.
         /// </summary>
-        public readonly System.Boolean IsSeaCutter;
-        public readonly System.Boolean IsConsoleBoat;
-        public BoatDeckProfile(float deckY, float seatY, float captainMinY, Vector3 standOffset, Vector3 seatOffset, float walkMinX, float walkMaxX, float walkMinZ, float walkMaxZ, float halfBeam, float halfSegLen, System.Boolean isSeaCutter = false, System.Boolean isConsoleBoat = false)
+        public readonly bool IsSeaCutter;
+        public readonly bool IsConsoleBoat;
+        public BoatDeckProfile(float deckY, float seatY, float captainMinY, Vector3 standOffset, Vector3 seatOffset, float walkMinX, float walkMaxX, float walkMinZ, float walkMaxZ, float halfBeam, float halfSegLen, bool isSeaCutter = false, bool isConsoleBoat = false)
         {
             DeckY = deckY;
             SeatY = seatY;

@@ -38,14 +38,14 @@ internal static partial class UnityBridge
                 nint tex = Invoke(_materialGetMainTexture, mat, null, "Material.get_mainTexture");
                 if (IsAlive(tex)) {
                     nameHint += " " + GetObjectName(tex).ToLowerInvariant();
-                    if (TrySampleTextureColor(tex, out Color floorCol)) {
-                        float floorSat = MathF.Max(floorCol.r, MathF.Max(floorCol.g, floorCol.b)) - MathF.Min(floorCol.r, MathF.Min(floorCol.g, floorCol.b));
-                        float floorLum = 0.299f * floorCol.r + 0.587f * floorCol.g + 0.114f * floorCol.b;
+                    if (TrySampleTextureColor(tex, out Color mainTexCol)) {
+                        float mainTexSat = MathF.Max(mainTexCol.r, MathF.Max(mainTexCol.g, mainTexCol.b)) - MathF.Min(mainTexCol.r, MathF.Min(mainTexCol.g, mainTexCol.b));
+                        float mainTexLum = 0.299f * mainTexCol.r + 0.587f * mainTexCol.g + 0.114f * mainTexCol.b;
                         // Only a texture that is tinted (saturation above 0.06) or darker than
                         // 0.78 luminance counts. A plain white texture leaves preferTextureColor
                         // false.
-                        if (floorSat > 0.06f || floorLum < 0.78f) {
-                            texColor = floorCol;
+                        if (mainTexSat > 0.06f || mainTexLum < 0.78f) {
+                            texColor = mainTexCol;
                             preferTextureColor = true;
                         }
                     }
@@ -193,23 +193,23 @@ internal static partial class UnityBridge
                         {
                             // Prefer line-like spool materials first (yellow/green/red), NOT metallic reel frame.
                             bool looksLineMaterial = isLineOrSpool || matName.Contains("leska") || matName.Contains("line");
-                            Color spoolMaterial = new Color(1f, 1f, 1f, 1f);
-                            if (looksLineMaterial && TryReadVividMaterialColor(mat, out spoolMaterial)) {
-                                float satMat = MathF.Max(spoolMaterial.r, MathF.Max(spoolMaterial.g, spoolMaterial.b)) - MathF.Min(spoolMaterial.r, MathF.Min(spoolMaterial.g, spoolMaterial.b));
-                                float lumMat = 0.299f * spoolMaterial.r + 0.587f * spoolMaterial.g + 0.114f * spoolMaterial.b;
+                            Color spoolMatCol = new Color(1f, 1f, 1f, 1f);
+                            if (looksLineMaterial && TryReadVividMaterialColor(mat, out spoolMatCol)) {
+                                float satMat = MathF.Max(spoolMatCol.r, MathF.Max(spoolMatCol.g, spoolMatCol.b)) - MathF.Min(spoolMatCol.r, MathF.Min(spoolMatCol.g, spoolMatCol.b));
+                                float lumMat = 0.299f * spoolMatCol.r + 0.587f * spoolMatCol.g + 0.114f * spoolMatCol.b;
                                 // Only accept if material itself is vivid OR dark-ish (not chrome/white frame).
                                 if (satMat > 0.06f || lumMat < 0.74f) {
-                                    spoolCol = spoolMaterial;
+                                    spoolCol = spoolMatCol;
                                     hasSpoolCol = true;
                                 }
                             }
-                            // The texture fallback multiplies by spoolMaterial, which stays white
+                            // The texture fallback multiplies by spoolMatCol, which stays white
                             // unless the material read above succeeded. Its luminance limit of
                             // 0.58 is stricter than the 0.74 used for the material.
                             if (!hasSpoolCol && looksLineMaterial && IsAlive(tex) && TrySampleTextureColor(tex, out Color sampled)) {
-                                float sr = Math.Clamp(sampled.r * spoolMaterial.r, 0f, 1f);
-                                float sg = Math.Clamp(sampled.g * spoolMaterial.g, 0f, 1f);
-                                float sb = Math.Clamp(sampled.b * spoolMaterial.b, 0f, 1f);
+                                float sr = Math.Clamp(sampled.r * spoolMatCol.r, 0f, 1f);
+                                float sg = Math.Clamp(sampled.g * spoolMatCol.g, 0f, 1f);
+                                float sb = Math.Clamp(sampled.b * spoolMatCol.b, 0f, 1f);
                                 float ssat = MathF.Max(sr, MathF.Max(sg, sb)) - MathF.Min(sr, MathF.Min(sg, sb));
                                 float slum = 0.299f * sr + 0.587f * sg + 0.114f * sb;
                                 if (ssat > 0.06f || slum < 0.58f) {

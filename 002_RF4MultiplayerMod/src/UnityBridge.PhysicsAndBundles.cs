@@ -13,8 +13,8 @@ internal static partial class UnityBridge
         // every helper that is still zero keeps its caller on its fallback path.
         _physicsHelpersResolved = true;
         try {
-            IntPtr pcas = Il2CppApi.GetClass("UnityEngine.PhysicsModule.dll", "UnityEngine", "CharacterController");
-            if (pcas != IntPtr.Zero) _charControllerTypeObj = Il2CppApi.GetSystemTypeObject(pcas);
+            IntPtr charControllerCls = Il2CppApi.GetClass("UnityEngine.PhysicsModule.dll", "UnityEngine", "CharacterController");
+            if (charControllerCls != IntPtr.Zero) _charControllerTypeObj = Il2CppApi.GetSystemTypeObject(charControllerCls);
             IntPtr physCls = Il2CppApi.GetClass("UnityEngine.PhysicsModule.dll", "UnityEngine", "Physics");
             if (physCls != IntPtr.Zero) _physicsSyncTransformsMethod = Il2CppApi.GetMethod(physCls, "SyncTransforms", 0);
             IntPtr rbCls = Il2CppApi.GetClass("UnityEngine.PhysicsModule.dll", "UnityEngine", "Rigidbody");

@@ -64,7 +64,7 @@ internal static partial class UnityBridge
 
         nint[] renderers = FindAllObjectsOfType(_rendererTypeObj);
         var seenRoots = new HashSet<nint>();
-        var ancestorCache = new Dictionary<nint, (nint root, string name, bool isRig)>(1024);
+        var ancestorCache = new Dictionary<nint, (nint root, string name, bool localChain)>(1024);
         var ancestorChain = new List<nint>(64);
 
         foreach (nint rAddr in renderers)
@@ -151,7 +151,7 @@ internal static partial class UnityBridge
 
         nint[] renderers = FindAllObjectsOfType(_rendererTypeObj);
         var seenRoots = new HashSet<nint>();
-        var ancestorCache = new Dictionary<nint, (nint root, string name, bool isRig)>(1024);
+        var ancestorCache = new Dictionary<nint, (nint root, string name, bool localChain)>(1024);
         var ancestorChain = new List<nint>(64);
 
         foreach (nint rAddr in renderers)
@@ -227,8 +227,8 @@ internal static partial class UnityBridge
             // The lookup order is: exact key, key without the LOD suffix, the first substring
             // match in either direction, then the fallback key. A substring match depends on
             // dictionary enumeration order.
-            string tier0 = StripLodSuffix(key);
-            if (!string.IsNullOrEmpty(tier0)) index.TryGetValue(tier0, out hit);
+            string strippedKey = StripLodSuffix(key);
+            if (!string.IsNullOrEmpty(strippedKey)) index.TryGetValue(strippedKey, out hit);
             if (string.IsNullOrEmpty(hit.AssetName))
             {
                 foreach (var kv in index)
@@ -256,7 +256,7 @@ internal static partial class UnityBridge
             if (string.IsNullOrEmpty(dataDir)) return nint.Zero;
             string path = Path.Combine(dataDir, hit.BundleFile);
             if (!File.Exists(path)) return nint.Zero;
-            ab = _icallAbLoadFromFile(NewString(path), (uint)0, (ulong)0);
+            ab = _icallAbLoadFromFile(NewString(path), 0u, 0ul);
             if (!IsAlive(ab)) return nint.Zero;
             ownsLoadedBundle = true;
         }
