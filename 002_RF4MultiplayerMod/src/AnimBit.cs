@@ -60,11 +60,9 @@ namespace RF4MultiplayerMod
             // animator carries HasAnim false.
             pkt.HasAnim = true;
             pkt.AnimBools = b;
-            // The animator returns these as integers read through the bridge; the casts keep the
-            // packet fields plain int.
-            pkt.ItemType = (int)UnityBridge.AnimatorGetInt(anim, "item_type");
-            pkt.BoatPose = (int)UnityBridge.AnimatorGetInt(anim, "boat_pose");
-            pkt.ThrowMode = (int)UnityBridge.AnimatorGetInt(anim, "throw_mode");
+            pkt.ItemType = UnityBridge.AnimatorGetInt(anim, "item_type");
+            pkt.BoatPose = UnityBridge.AnimatorGetInt(anim, "boat_pose");
+            pkt.ThrowMode = UnityBridge.AnimatorGetInt(anim, "throw_mode");
             // MoveSpeed, InputFwd and InputRight are sent but ApplyToAnimator never writes them
             // back.
             pkt.MoveSpeed = UnityBridge.AnimatorGetFloat(anim, "moveSpeed");

@@ -217,7 +217,7 @@ internal sealed class ExtraApiClient
         catch { }
     }
 
-    public async Task<(bool ok, string msg, long remaining, string haveBoatNotice)> ConsumeHopperItemAsync(string guid, string dropId)
+    public async Task<(bool ok, string itemName, long remaining, string error)> ConsumeHopperItemAsync(string guid, string dropId)
     {
         var resp = await PostAsync<ExtraHopperResponse>("/hopper", new { action = "drop", player = _playerName, guid, dropId });
         if (resp != null && resp.Ok)

@@ -475,10 +475,10 @@ namespace RF4MultiplayerMod
                     }
 
                     // Boat drifting bob animation
-                    float t = MathF.Sin(now * 4.5f) * 0.025f;
+                    float bob = MathF.Sin(now * 4.5f) * 0.025f;
                     if (UnityBridge.IsAlive(_bbRootTr))
                     {
-                        UnityBridge.SetPosition(_bbRootTr, new Vector3(_bbPos.x, _bbHullY + t, _bbPos.z));
+                        UnityBridge.SetPosition(_bbRootTr, new Vector3(_bbPos.x, _bbHullY + bob, _bbPos.z));
                         UnityBridge.SetRotation(_bbRootTr, Quaternion.Euler(
                             MathF.Sin(now * 3.1f) * 2.2f,
                             _bbYaw,
@@ -777,7 +777,7 @@ namespace RF4MultiplayerMod
                 wy = RemotePlayerAvatar.GetSafeBoatWaterlineY(playerPos);
             }
 
-            float highestFloor = 2.0f;
+            float deepest = 2.0f;
             int fishCount = 0;
 
             // Linear navigation scan
@@ -802,7 +802,7 @@ namespace RF4MultiplayerMod
                 }
 
                 SonarDepths[i] = depth;
-                if (depth > highestFloor) highestFloor = depth;
+                if (depth > deepest) deepest = depth;
 
                 // Pseudo-random fish school tracking
                 float blobAlpha = MathF.Abs(MathF.Sin(MathF.Floor(sample.x * 0.25f) * 12.9898f + MathF.Floor(sample.z * 0.25f) * 78.233f + MathF.Floor(now * 0.2f)));
@@ -822,7 +822,7 @@ namespace RF4MultiplayerMod
 
             // The chart scale has 15% headroom over the deepest sample and is never under 3 m. The
             // minimum floor value of 2 feeds that floor.
-            SonarMaxDepth = MathF.Max(3.0f, highestFloor * 1.15f);
+            SonarMaxDepth = MathF.Max(3.0f, deepest * 1.15f);
             // The reading shown as current depth is the middle sample, about 27.8 m ahead at the
             // 45 m range, not the depth under the player.
             SonarCurrentDepth = SonarDepths[16];
@@ -1028,16 +1028,16 @@ namespace RF4MultiplayerMod
                     // Splash on drop
                     if (pk.BaitBoatDrop)
                     {
-                        Vector3 dPrev = new Vector3(pk.BaitBoatDropX, pk.BaitBoatDropY, pk.BaitBoatDropZ);
+                        Vector3 dropPos = new Vector3(pk.BaitBoatDropX, pk.BaitBoatDropY, pk.BaitBoatDropZ);
                         // A splash is spawned only when the broadcast drop point moves more than
                         // 0.5 m, because the same marker repeats every frame for five minutes.
-                        if (!rb.HasLastDrop || Vector3.Distance(rb.LastDropPos, dPrev) > 0.5f)
+                        if (!rb.HasLastDrop || Vector3.Distance(rb.LastDropPos, dropPos) > 0.5f)
                         {
-                            rb.LastDropPos = dPrev;
+                            rb.LastDropPos = dropPos;
                             rb.HasLastDrop = true;
                             float wLevel;
-                            float waterY = UnityBridge.TryGetExactWaterLevel(out wLevel) ? wLevel : dPrev.y;
-                            SpawnWaterSplash(new Vector3(dPrev.x, waterY, dPrev.z), now);
+                            float waterY = UnityBridge.TryGetExactWaterLevel(out wLevel) ? wLevel : dropPos.y;
+                            SpawnWaterSplash(new Vector3(dropPos.x, waterY, dropPos.z), now);
                         }
                     }
                     else

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace RF4MultiplayerMod;
 
 /// <summary>
-/// Проксимити-чат (v31): перехват микрофона через waveIn + VAD + AGC + Лимит входящей очереди
+/// Проксимити-чат: перехват микрофона через waveIn + VAD + AGC + Лимит входящей очереди
 /// </summary>
 internal static class FeatureVoiceChat
 {
@@ -118,7 +118,7 @@ internal static class FeatureVoiceChat
     public static void Initialize(ModConfig cfg, MultiplayerClient client, string baseDir)
     {
         _enabled = cfg.EnableVoiceChat;
-        _volumePct = Math.Clamp(cfg.VoiceVolume, OutBufferCount, 100);
+        _volumePct = Math.Clamp(cfg.VoiceVolume, 10, 100);
         _client = client;
         _voiceIniPath = Path.Combine(baseDir, "rf4_mp_voice.ini");
 
@@ -228,7 +228,7 @@ internal static class FeatureVoiceChat
     public static void AdjustVolume(int delta)
     {
         // Volume stays between 10 and 100 percent.
-        _volumePct = Math.Clamp(_volumePct + delta, OutBufferCount, 100);
+        _volumePct = Math.Clamp(_volumePct + delta, 10, 100);
         SaveVoiceSettings();
         FeatureOverlayUI.ShowToast($"Громкость голоса: {_volumePct}%", 4);
     }

@@ -132,7 +132,7 @@ namespace RF4MultiplayerMod
         private static Vector3 _localHeldFishCenter = Vector3.Zero;
         private static string _lastRecordedCatchSig = "";
 
-        private static bool _ctrlVWasDown = false;
+        private static bool _ctrlNWasDown = false;
         private static bool _ctrlOWasDown = false;
         private static bool _ctrlRWasDown = false;
         private static bool _ctrlBWasDown = false;
@@ -344,7 +344,7 @@ namespace RF4MultiplayerMod
     // ==================================================================
     private static void OnPreUpdate()
         {
-            // 1. Sample Delta Time & Realtime
+            // Sample Delta Time & Realtime
             float dt = UnityBridge.GetDeltaTime();
             float now = UnityBridge.GetRealtime();
 
@@ -361,7 +361,7 @@ namespace RF4MultiplayerMod
                 return;
             }
 
-            // 2. Poll Scene changes every 50ms
+            // Poll Scene changes every 50ms
             if (now - _lastScenePollTime >= 0.05f)
             {
                 _lastScenePollTime = now;
@@ -442,7 +442,7 @@ namespace RF4MultiplayerMod
             if (IsMenuOrLoadingScene(_currentScene) || now < _sceneReadyTime)
                 return;
 
-            // 3. Find Main Camera & Transform
+            // Find Main Camera & Transform
             IntPtr camComp = UnityBridge.GetMainCamera();
             if (!UnityBridge.IsAlive(camComp)) return;
 
@@ -453,7 +453,7 @@ namespace RF4MultiplayerMod
             // Nothing below runs until a live local animator handle is set.
             if (!UnityBridge.IsAlive(_localAnimator)) return;
 
-            // 5. Spawn / Update / Despawn Remote Avatars
+            // Spawn / Update / Despawn Remote Avatars
             var remotes = _client?.GetRemotePlayersSnapshot() ?? new List<SyncPacket>();
             _lastRemoteList = remotes;
             var activeIds = new HashSet<string>(remotes.Count);
@@ -489,7 +489,7 @@ namespace RF4MultiplayerMod
 
             // Ids are collected first because removing from the dictionary while enumerating it
             // would throw.
-            var toRemove = (List<string>?)null;
+            List<string>? toRemove = null;
             foreach (var kv in _avatars)
             {
                 if (!activeIds.Contains(kv.Key))
@@ -514,7 +514,7 @@ namespace RF4MultiplayerMod
             {
                 // The local boat state comes from the animator. It counts as a real boat only
                 // while no ghost-boat rescue is active.
-                bool _realBoat = UnityBridge.AnimatorGetBool(_localAnimator, "boat")
+                bool realBoat = UnityBridge.AnimatorGetBool(_localAnimator, "boat")
                                  || UnityBridge.AnimatorGetInt(_localAnimator, "boat_pose") > 0;
                 // The shared packet is reused each frame, so its driver and animation fields are
                 // reset before the passenger update fills them.
@@ -523,7 +523,7 @@ namespace RF4MultiplayerMod
                 FeatureWorldAndQoL.UpdateBoatPassenger(_localFisherTr, camTr, _localAnimator, _currentScene,
                     remotes, _prePassengerPkt, _client?.PlayerId ?? "",
                     _activeLocalFishTr != IntPtr.Zero,
-                    _realBoat && !FeatureWorldAndQoL.IsGhostBoatRescueActive, dt, now);
+                    realBoat && !FeatureWorldAndQoL.IsGhostBoatRescueActive, dt, now);
             }
 
             _preUpdateRanThisFrame = true;
@@ -962,23 +962,23 @@ namespace RF4MultiplayerMod
             _f10WasDown = f10;
 
             // N / CapsLock / Mouse Button 4: Global Push-to-Talk Voice Chat
-            bool ptc1 = (GetAsyncKeyState(VK_N) & 0x8000) != 0;           // N key
-            bool ptc2 = (GetAsyncKeyState(VK_CAPITAL) & 0x8000) != 0;     // CapsLock
-            bool ptc3 = (GetAsyncKeyState(VK_XBUTTON1) & 0x8000) != 0;    // Mouse Button 4
+            bool pttN = (GetAsyncKeyState(VK_N) & 0x8000) != 0;               // N key
+            bool pttCapsLock = (GetAsyncKeyState(VK_CAPITAL) & 0x8000) != 0;  // CapsLock
+            bool pttMouse4 = (GetAsyncKeyState(VK_XBUTTON1) & 0x8000) != 0;   // Mouse Button 4
 
             // Ctrl + N: Mute / Unmute Voice Chat
             if (ctrlHeld)
             {
-                if (ptc1 && !_ctrlVWasDown && _config.EnableVoiceChat) FeatureVoiceChat.ToggleMute();
-                _ctrlVWasDown = ptc1;
+                if (pttN && !_ctrlNWasDown && _config.EnableVoiceChat) FeatureVoiceChat.ToggleMute();
+                _ctrlNWasDown = pttN;
                 FeatureVoiceChat.SetPushToTalk(false);
             }
             else
             {
-                _ctrlVWasDown = false;
+                _ctrlNWasDown = false;
                 // Alt suppresses only the N trigger. CapsLock and Mouse 4 still transmit with Alt
                 // held. An open overlay menu blocks all three.
-                bool pttActive = ((!altHeld && ptc1) || ptc2 || ptc3) && gameplayInputsValid && !FeatureOverlayUI.IsMenuOpen;
+                bool pttActive = ((!altHeld && pttN) || pttCapsLock || pttMouse4) && gameplayInputsValid && !FeatureOverlayUI.IsMenuOpen;
                 FeatureVoiceChat.SetPushToTalk(pttActive);
             }
 
@@ -1034,12 +1034,12 @@ namespace RF4MultiplayerMod
                 FeatureOverlayUI.ShowToast("«На базу» работает только на водоёме!", seconds: 4);
                 return;
             }
-            bool shift = (_lastLocalAnimBits & VK_SHIFT) != 0;
-            bool comp = _extraApi?.InCompetition ?? false;
+            bool lureThrown = (_lastLocalAnimBits & AnimBit.LureThrown) != 0;
+            bool inCompetition = _extraApi?.InCompetition ?? false;
             FeatureWorldAndQoL.TryReturnToBase(
                 _localFisherTr, _lastCamTr, _currentScene, _lastFeetPos,
                 _localDrivingVehicle, _activeLocalFishTr != IntPtr.Zero,
-                shift, comp, UnityBridge.GetRealtime());
+                lureThrown, inCompetition, UnityBridge.GetRealtime());
         }
 
         internal static void TriggerBaitBoatFromUi()

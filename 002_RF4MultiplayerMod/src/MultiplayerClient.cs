@@ -353,18 +353,18 @@ namespace RF4MultiplayerMod
                     // Voice frame relayed from another player: "VOIC" + idLen + id + codec + payload
                     if (data.Length >= 8 && data[0] == (byte)'V' && data[1] == (byte)'O' && data[2] == (byte)'I' && data[3] == (byte)'C')
                     {
-                        int il = data[4];
+                        int idLen = data[4];
                         // Requires at least one payload byte after the header; the id length byte
                         // is bounded like the sender's.
-                        if (il > 0 && il <= 64 && data.Length > 6 + il)
+                        if (idLen > 0 && idLen <= 64 && data.Length > 6 + idLen)
                         {
-                            string vid = Encoding.UTF8.GetString(data, 5, il);
+                            string vid = Encoding.UTF8.GetString(data, 5, idLen);
                             // The codec byte is widened to float only to match the event's
                             // signature.
-                            float vcodec = data[5 + il];
-                            int plen = data.Length - (6 + il);
+                            float vcodec = data[5 + idLen];
+                            int plen = data.Length - (6 + idLen);
                             byte[] payload = new byte[plen];
-                            Buffer.BlockCopy(data, 6 + il, payload, 0, plen);
+                            Buffer.BlockCopy(data, 6 + idLen, payload, 0, plen);
                             try { OnVoiceReceived?.Invoke(vid, vcodec, payload); } catch { }
                         }
                         continue;

@@ -99,13 +99,13 @@ internal static partial class RigAndRodSync
         try
         {
             var buf   = Convert.FromBase64String(b64);
-            var floatsDecoded = buf.Length / 8;
-            if (floatsDecoded < RodPointCount)
+            var bonesDecoded = buf.Length / 8;
+            if (bonesDecoded < RodPointCount)
             {
                 return false;
             }
 
-            var boneCount = Math.Min(floatsDecoded, UpperBoneNames.Length);
+            var boneCount = Math.Min(bonesDecoded, UpperBoneNames.Length);
             var rdOff = 0;
             for (var i = 0; i < UpperBoneNames.Length; i++)
             {
@@ -210,10 +210,10 @@ internal static partial class RigAndRodSync
     private static nint _lastHeldRodTr = nint.Zero;
     private static string _lastHeldRodName = "";
 
-    private static readonly List<(nint tr, string name)> _cachedPlacedRods = new(4);
+    private static readonly List<(nint tr, string key)> _cachedPlacedRods = new(4);
     private static float _lastPlacedScanTime;
 
-    private static readonly List<(nint tr, string name)> _cachedBoatHolderRods = new();
+    private static readonly List<(nint tr, string key)> _cachedBoatHolderRods = new();
     private static float _lastBoatRodScanTime;
 
     private static void RememberPlacedRodCandidate(nint tr, string name)
@@ -363,7 +363,7 @@ internal static partial class RigAndRodSync
         _standRodMotion[rodTr] = st;
     }
 
-    private static readonly Dictionary<nint, (Vector3 posEma, float stillSince)> _placedStillSince = new();
+    private static readonly Dictionary<nint, (Vector3 firstPos, float stillSince)> _placedStillSince = new();
 
     private static readonly Dictionary<nint, (Vector3 restEma, float lastTime)>
         _placedTipRestBaseline = new();
@@ -463,15 +463,15 @@ internal static partial class RigAndRodSync
     /// Samples one rod hierarchy. The tip is the active node farthest from the anchor (under
     /// 12 m), and the blank is the parent chain from that tip up to the root. Its points are sent
     /// relative to the anchor, turned into the socket's frame when a socket is given, so the
-    /// receiver can hang them on its own hand. flag marks a boat-holder rod, which is not logged
-    /// as the rod in hand.
+    /// receiver can hang them on its own hand. isPlacedRod marks a placed or boat-holder rod, which is
+    /// not logged as the rod in hand.
     /// </summary>
     private static bool SampleRodFromRoot(
         nint rodRoot,
         string rootName,
         Vector3 anchor,
         nint socketTr,
-        bool flag,
+        bool isPlacedRod,
         out Vector3 tip,
         out float  bend,
         out string ptsB64,
@@ -571,7 +571,7 @@ internal static partial class RigAndRodSync
         rodPrefab = detectedRodPrefab;
         reelPrefab = detectedReelPrefab;
 
-        if (!flag && rodKey != _lastLoggedRodName)
+        if (!isPlacedRod && rodKey != _lastLoggedRodName)
         {
             _lastLoggedRodName = rodKey;
             ModLog.Info($"Local player holding fishing rod '{rodKey}' (reel='{reelPrefab}', style={style}, hasReel={hasReel}, length={maxDist:F2} m).");
@@ -861,13 +861,13 @@ internal static partial class RigAndRodSync
         // first seen position for 0.30 s. The first sighting, or a move, restarts that timer and
         // returns false.
         var pos = UnityBridge.GetPosition(tr);
-        var horizDist = Vector3.Distance(pos, playerFeet);
-        if (horizDist > 60f) { return false; }
+        var dist = Vector3.Distance(pos, playerFeet);
+        if (dist > 60f) { return false; }
         if (!UnityBridge.IsPlausibleGroundRodHeight(pos, playerFeet)) { return false; }
 
         invalid = false;
 
-        if (!_placedStillSince.TryGetValue(tr, out var entry) || Vector3.Distance(entry.posEma, pos) > 0.08f)
+        if (!_placedStillSince.TryGetValue(tr, out var entry) || Vector3.Distance(entry.firstPos, pos) > 0.08f)
         {
             if (_placedStillSince.Count > 32) { _placedStillSince.Clear(); }
             _placedStillSince[tr] = (pos, now);
@@ -1237,8 +1237,8 @@ internal static partial class RigAndRodSync
         }
         // restDown is re-orthogonalized against restFwd so that the two always form a
         // perpendicular pair.
-        var dDet = restHang - restFwd * Vector3.Dot(restHang, restFwd);
-        restDown = dDet.Magnitude > 0.0001f ? dDet.Normalized : new Vector3(0f, 0f, -1f);
+        var downPerp = restHang - restFwd * Vector3.Dot(restHang, restFwd);
+        restDown = downPerp.Magnitude > 0.0001f ? downPerp.Normalized : new Vector3(0f, 0f, -1f);
 
         return true;
     }
