@@ -7,11 +7,11 @@ namespace RF4.Tests
 {
     /// <summary>F4 bait boat, F5 sonar and Ctrl+R / E map marks, each run in the game stand-in against the server stand-in.</summary>
     [Collection("server")]
-    public class HotkeyJobsBTests : IClassFixture<StubServer>
+    public class BaitBoatSonarAndMarkTests : IClassFixture<StubServer>
     {
         private readonly StubServer _server;
 
-        public HotkeyJobsBTests(StubServer server)
+        public BaitBoatSonarAndMarkTests(StubServer server)
         {
             _server = server;
         }

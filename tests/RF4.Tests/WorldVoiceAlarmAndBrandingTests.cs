@@ -6,11 +6,11 @@ using Xunit;
 namespace RF4.Tests
 {
     [Collection("server")]
-    public class HotkeyJobsCTests : IClassFixture<StubServer>
+    public class WorldVoiceAndAlarmTests : IClassFixture<StubServer>
     {
         private readonly StubServer _server;
 
-        public HotkeyJobsCTests(StubServer server)
+        public WorldVoiceAndAlarmTests(StubServer server)
         {
             _server = server;
         }

@@ -3,11 +3,11 @@ using Xunit;
 namespace RF4.Tests
 {
     [Collection("server")]
-    public class HotkeyJobsATests : IClassFixture<StubServer>
+    public class AvatarAndPassengerTests : IClassFixture<StubServer>
     {
         private readonly StubServer _server;
 
-        public HotkeyJobsATests(StubServer server)
+        public AvatarAndPassengerTests(StubServer server)
         {
             _server = server;
         }
